@@ -1,0 +1,19 @@
+using System;
+
+namespace WaveLib
+{
+	/// <summary>
+	/// Helper functions for working with WaveOut.
+	/// </summary>
+	class WaveOutHelper
+	{
+		/// <summary>
+		/// Turns a nonzero WaveOut result code into an exception whose message is the code.
+		/// </summary>
+		public static void Try(int err)
+		{
+            if (err != 0) throw new Exception(err.ToString());
+    
+		}
+	}
+}
