@@ -9,6 +9,18 @@ using DesktopDemo.Properties;
 
 namespace DesktopDemo
 {
+    static class Program
+    {
+        [System.STAThread]
+        static void Main(string[] args)
+        {
+            if (args.Length > 0 && args[0] == "-service")
+                ServiceBase.Run(new ServerService());
+            else
+                Application.Run(new ServerMainForm());
+        }
+    }
+
     /// <summary>
     /// Windows service host that creates the main server form on start.
     /// </summary>

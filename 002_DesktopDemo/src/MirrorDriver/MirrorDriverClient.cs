@@ -13,7 +13,7 @@ namespace MirrorDriver
     /// <summary>
     /// Wraps the VOIPmirror.dll calls that open, load, connect and unload the screen mirror driver.
     /// </summary>
-    class MirrorDriverClient
+    public class MirrorDriverClient
     {
         
         private const int BYTES_PER_PIXEL = 4;

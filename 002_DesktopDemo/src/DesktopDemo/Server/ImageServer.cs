@@ -271,7 +271,7 @@ namespace DesktopDemo.Server
                     y = (int)(y * scaleFactorHeight);
                     width = (int)(width * scaleFactorWidth);
                     height = (int)(height * scaleFactorHeight);
-                    SendImage(bitmap, x, y, width, height);
+                    SendImage(scaledBmp, x, y, width, height);
                 }
                 else
                 {
@@ -299,6 +299,10 @@ namespace DesktopDemo.Server
 
         private void SendImage(Bitmap bitmap_local, int x, int y, int width, int height)
         {
+            if (isLinuxClient)
+                objNetworkSender.sendImageonLinux(bitmap_local, (short)x, (short)y, (short)width, (short)height);
+            else
+                objNetworkSender.SendImage(bitmap_local, x, y, width, height);
         }
 
         #region hook sniffer
@@ -507,6 +511,7 @@ namespace DesktopDemo.Server
                     log.WriteLog("message", "Client Connected from " + (((IPEndPoint)socketForClient.RemoteEndPoint).Address.ToString()));
                     clientConnectedFrom = "Video Over IP Client\nConnected from\n" + (((IPEndPoint)socketForClient.RemoteEndPoint).Address.ToString());
                     strIpAddress = (((IPEndPoint)socketForClient.RemoteEndPoint).Address.ToString());
+                    new Thread(new ThreadStart(showTrayicon)).Start();
                     #region begin handshake
                     log.WriteLog("msg", "client is accepted");
                     if (!start)

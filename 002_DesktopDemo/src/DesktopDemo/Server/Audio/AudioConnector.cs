@@ -70,10 +70,17 @@ namespace DesktopDemo.Server.Audio
         private void StartAudioServer()
         {
             this.listener.Start();
-            while (true)
+            try
             {
-                TcpClient tcpclient = this.listener.AcceptTcpClient();
-                this.streamer.AddConnection(tcpclient.GetStream());
+                while (true)
+                {
+                    TcpClient tcpclient = this.listener.AcceptTcpClient();
+                    this.streamer.AddConnection(tcpclient.GetStream());
+                }
+            }
+            catch (SocketException)
+            {
+                // stopServer stopped the listener.
             }
         }
 

@@ -36,6 +36,7 @@ namespace DesktopDemo.Server.Settings
         public bool IsClientImageSettingDone = false;
         public bool IsWellerioBuild = false;
         public bool IsCalranexBuild = true;
+        public bool IsSentralBuild = false;
 
         /// <summary>
         /// For 1024x768 the area is 786432, giving 589824 (three quarters) for the rect threshold

@@ -17,7 +17,6 @@ using System.Drawing.Imaging;
 using System.Text;
 
 using VOIPPacketLib;
-using bridgingBAWrapper;
 using DesktopDemo.Server.hook;
 
 using DesktopDemo.Server.Settings;
@@ -138,7 +137,7 @@ namespace DesktopDemo.Server.hook
          { // if its our mouse move custom windows message
 
             // For mouse moves, the position travels in LParam, as right = x and bottom = y.
-            eventServer.SendMouseMoveEvent(right, bottom);
+            objEventServer.SendMouseMoveEvent(right, bottom);
 
          }
          else if (m.Msg == (long) ImageServer.RDT_PRIOR_UPDATE_MSG) {
