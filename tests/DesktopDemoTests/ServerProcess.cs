@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+
+namespace DesktopDemoTests
+{
+    /// <summary>
+    /// The server started as the README says, in a new working folder of its own, on $DISPLAY.
+    /// </summary>
+    public class ServerProcess : IDisposable
+    {
+        public static readonly string BinFolder = AppDomain.CurrentDomain.BaseDirectory;
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        public Process Process;
+
+        /// <summary>
+        /// config: the six lines of .config (multi monitor, events, sound, refresh rate, mirror
+        /// driver, sound buffer), or null for none.
+        /// </summary>
+        public ServerProcess(string config, string arguments = "", Dictionary<string, string> environment = null)
+        {
+            Directory.CreateDirectory(Folder);
+            if (config != null)
+                File.WriteAllText(Path.Combine(Folder, ".config"), config.Replace(' ', '\n') + "\n");
+            ProcessStartInfo start = new ProcessStartInfo("mono", arguments.Replace("{exe}", "\"" + Path.Combine(BinFolder, "DraleRenVOIPServer.exe") + "\""));
+            if (arguments == "")
+                start.Arguments = "\"" + Path.Combine(BinFolder, "DraleRenVOIPServer.exe") + "\"";
+            start.WorkingDirectory = Folder;
+            start.UseShellExecute = false;
+            if (environment != null)
+                foreach (KeyValuePair<string, string> pair in environment)
+                    start.EnvironmentVariables[pair.Key] = pair.Value;
+            Process = Process.Start(start);
+            WaitFor(() => Listening(5555), 30000);
+        }
+
+        public string Log
+        {
+            get { return File.ReadAllText(Path.Combine(Folder, "voipLogs.log")); }
+        }
+
+        /// <summary>A file the server wrote in its folder, trimmed; empty while there is none.</summary>
+        public string ReadFile(string name)
+        {
+            string path = Path.Combine(Folder, name);
+            return File.Exists(path) ? File.ReadAllText(path).Trim() : "";
+        }
+
+        /// <summary>
+        /// Whether a socket listens on the port, read from /proc/net/tcp without connecting.
+        /// </summary>
+        public static bool Listening(int port)
+        {
+            string local = ":" + port.ToString("X4") + " ";
+            foreach (string table in new[] { "/proc/net/tcp", "/proc/net/tcp6" })
+                foreach (string line in File.ReadAllLines(table))
+                {
+                    string[] fields = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                    if (fields.Length > 3 && (fields[1] + " ").EndsWith(local) && fields[3] == "0A")
+                        return true;
+                }
+            return false;
+        }
+
+        public static void WaitFor(Func<bool> condition, int milliseconds)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > milliseconds)
+                    throw new TimeoutException();
+                Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>Runs an X tool such as xdotool and returns what it printed.</summary>
+        public static string Run(string tool, string arguments)
+        {
+            ProcessStartInfo start = new ProcessStartInfo(tool, arguments);
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            using (Process process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output.Trim();
+            }
+        }
+
+        public void Dispose()
+        {
+            if (!Process.HasExited)
+                Process.Kill();
+            Process.WaitForExit();
+            WaitFor(() => !Listening(5555) && !Listening(5556), 10000);
+        }
+    }
+}

@@ -1,0 +1,196 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.Threading;
+using System.Windows.Forms;
+using DesktopDemo.Server;
+using DesktopDemo.Server.hook;
+using DesktopDemo.Settings;
+using Xunit;
+
+namespace DesktopDemoTests
+{
+    public class StreamingTests
+    {
+        static readonly Color Background = Color.FromArgb(0x20, 0x60, 0xc0);
+
+        static void AssertColour(Color expected, Color actual)
+        {
+            Assert.True(Math.Abs(expected.R - actual.R) < 16 && Math.Abs(expected.G - actual.G) < 16 && Math.Abs(expected.B - actual.B) < 16,
+                        "expected " + expected + " but got " + actual);
+        }
+
+        static void PostUpdate(int left, int top, int right, int bottom)
+        {
+            Message message = Message.Create(IntPtr.Zero, (int)ImageServer.RDT_PRIOR_UPDATE_MSG, (IntPtr)(top << 16 | left), (IntPtr)(bottom << 16 | right));
+            UpdateMessageFilter.getInstance().PreFilterMessage(ref message);
+        }
+
+        [Theory]
+        [InlineData(1, 0, 0, 32, 0, 1)]
+        [InlineData(0, 7, 0, 16, 1, 2)]
+        [InlineData(0, 0, 1, 32, 1, 0)]
+        public void WindowsClientReceivesMonitorsResolutionAndTheScreen(int png, int jpeg, int bmp, int colours, int compress, byte encoding)
+        {
+            ServerProcess.Run("xsetroot", "-solid \"#2060c0\"");
+            Rectangle screen = Screen.PrimaryScreen.Bounds;
+            using (new ServerProcess(null))
+            using (ImageClient client = new ImageClient(ImageClient.Windows(png, jpeg, bmp, colours, 0, compress)))
+            {
+                Assert.Equal(1, client.Monitors);
+                Assert.Equal(screen.Size, new Size(client.Width, client.Height));
+                Point position;
+                byte sentAs;
+                Bitmap image = client.ReadImage(out position, out sentAs);
+                Assert.Equal(encoding, sentAs);
+                Assert.Equal(Point.Empty, position);
+                Assert.Equal(screen.Size, image.Size);
+                AssertColour(Background, image.GetPixel(screen.Width / 2, screen.Height - 200));
+            }
+        }
+
+        [Fact]
+        public void BlindUpdateKeepsSendingTheScreenAndShowsANewWindow()
+        {
+            ServerProcess.Run("xsetroot", "-solid \"#2060c0\"");
+            using (new ServerProcess(null))
+            using (ImageClient client = new ImageClient(ImageClient.Windows(1, 0, 0, 32, 1, 0)))
+            {
+                client.ReadImage();
+                Stopwatch watch = Stopwatch.StartNew();
+                client.ReadImage();
+                Assert.InRange(watch.ElapsedMilliseconds, 0, 1500);
+
+                using (Form window = new Form())
+                {
+                    window.StartPosition = FormStartPosition.Manual;
+                    window.Bounds = new Rectangle(400, 300, 200, 200);
+                    window.BackColor = Color.Red;
+                    window.Show();
+                    Bitmap image = null;
+                    for (int i = 0; i < 20 && (image == null || image.GetPixel(500, 400).R < 200); i++)
+                    {
+                        Application.DoEvents();
+                        image = client.ReadImage();
+                    }
+                    AssertColour(Color.Red, image.GetPixel(500, 400));
+                }
+            }
+        }
+
+        [Fact]
+        public void HookUpdatesArriveMergedAtTheSavedRefreshRate()
+        {
+            using (InProcessServer server = new InProcessServer())
+            using (ImageClient client = new ImageClient(ImageClient.Windows(1, 0, 0, 32, 0, 0)))
+            {
+                client.ReadImage();
+                ServerProcess.WaitFor(() => UpdateMessageFilter.getInstance().connected, 5000);
+                // The third rectangle joins the first, which then overlaps the second.
+                PostUpdate(0, 0, 600, 50);
+                PostUpdate(700, 0, 1000, 50);
+                PostUpdate(550, 0, 720, 400);
+                List<Rectangle> pieces = new List<Rectangle>();
+                for (int i = 0; i < 2; i++)
+                {
+                    Point position;
+                    byte encoding;
+                    Bitmap image = client.ReadImage(out position, out encoding);
+                    pieces.Add(new Rectangle(position, image.Size));
+                }
+                Assert.Contains(new Rectangle(0, 0, 1000, 50), pieces);
+                Assert.Contains(new Rectangle(0, 51, 720, 349), pieces);
+
+                SaveRefreshRate(server, 0);
+                int slow = CountUpdates(client, 1500);
+                SaveRefreshRate(server, 2);
+                int fast = CountUpdates(client, 1500);
+                Assert.True(fast > 2 * slow, "images at 250 ms: " + slow + ", at 50 ms: " + fast);
+            }
+        }
+
+        static void SaveRefreshRate(InProcessServer server, int index)
+        {
+            SettingsForm settings = new SettingsForm(server.Form);
+            InProcessServer.Field<ComboBox>(settings, "objComboRefresh").SelectedIndex = index;
+            InProcessServer.Click(settings, "saveConfig_Click");
+        }
+
+        /// <summary>Posts a small update again and again and counts the images received.</summary>
+        static int CountUpdates(ImageClient client, int milliseconds)
+        {
+            bool posting = true;
+            Thread poster = new Thread(() => { while (posting) { PostUpdate(10, 10, 20, 20); Thread.Sleep(5); } });
+            poster.Start();
+            int count = 0;
+            Stopwatch watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < milliseconds)
+            {
+                client.ReadImage();
+                count++;
+            }
+            posting = false;
+            poster.Join();
+            Thread.Sleep(300);
+            while (client.Client.Available > 0)
+                client.ReadImage();
+            return count;
+        }
+
+        [Fact]
+        public void LinuxAndMultiMonitorClientsGetTheirScreen()
+        {
+            using (Process display = Process.Start("Xvfb", ":98 +xinerama -screen 0 800x600x24 -screen 1 640x480x24"))
+            {
+                try
+                {
+                    ServerProcess.WaitFor(() => ServerProcess.Run("xdpyinfo", "-display :98") != "", 10000);
+                    Dictionary<string, string> environment = new Dictionary<string, string> { { "DISPLAY", ":98" } };
+                    using (ServerProcess server = new ServerProcess("True False False 1 False 0", "", environment))
+                    {
+                        using (ImageClient client = new ImageClient(ImageClient.Windows(1, 0, 0, 32, 1, 0), 2))
+                        {
+                            Assert.Equal(2, client.Monitors);
+                            Assert.Equal(new Size(640, 480), new Size(client.Width, client.Height));
+                            Assert.Equal(new Size(640, 480), client.ReadImage().Size);
+                        }
+                        ServerProcess.WaitFor(() => server.ReadFile("ClientConnected.voip") == "0", 15000);
+                        using (ImageClient client = new ImageClient(ImageClient.Linux(400, 300)))
+                        {
+                            Assert.Equal(2, client.Monitors);
+                            Assert.Equal(new Size(800, 600), new Size(client.Width, client.Height));
+                            Assert.Equal(new Size(400, 300), client.ReadImage().Size);
+                        }
+                    }
+                }
+                finally
+                {
+                    display.Kill();
+                }
+            }
+        }
+
+        [Fact]
+        public void AfterADisconnectTheNextClientIsServedAndCounted()
+        {
+            using (ServerProcess server = new ServerProcess(null))
+            {
+                using (ImageClient client = new ImageClient(ImageClient.Windows(1, 0, 0, 32, 1, 0)))
+                {
+                    client.ReadImage();
+                    ServerProcess.WaitFor(() => server.ReadFile("ClientConnected.voip") == "1", 10000);
+                }
+                ServerProcess.WaitFor(() => server.ReadFile("ClientConnected.voip") == "0", 15000);
+                Rectangle screen = Screen.PrimaryScreen.Bounds;
+                using (ImageClient client = new ImageClient(ImageClient.Linux(screen.Width, screen.Height)))
+                {
+                    Assert.Equal(1, client.Monitors);
+                    Assert.Equal(screen.Size, new Size(client.Width, client.Height));
+                    Assert.Equal(screen.Size, client.ReadImage().Size);
+                    ServerProcess.WaitFor(() => server.ReadFile("ClientConnected.voip") == "1", 10000);
+                }
+            }
+        }
+    }
+}
