@@ -75,6 +75,16 @@ namespace DesktopDemoTests
             }
         }
 
+        /// <summary>
+        /// Paints the X root window. The test process keeps a display connection open first, so
+        /// that Xvfb does not reset the root when xsetroot, its only client, goes.
+        /// </summary>
+        public static void Background(string colour)
+        {
+            System.Windows.Forms.Screen.PrimaryScreen.Bounds.ToString();
+            Run("xsetroot", "-solid \"" + colour + "\"");
+        }
+
         /// <summary>Runs an X tool such as xdotool and returns what it printed.</summary>
         public static string Run(string tool, string arguments)
         {

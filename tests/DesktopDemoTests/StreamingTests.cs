@@ -33,7 +33,7 @@ namespace DesktopDemoTests
         [InlineData(0, 0, 1, 32, 1, 0)]
         public void WindowsClientReceivesMonitorsResolutionAndTheScreen(int png, int jpeg, int bmp, int colours, int compress, byte encoding)
         {
-            ServerProcess.Run("xsetroot", "-solid \"#2060c0\"");
+            ServerProcess.Background("#2060c0");
             Rectangle screen = Screen.PrimaryScreen.Bounds;
             using (new ServerProcess(null))
             using (ImageClient client = new ImageClient(ImageClient.Windows(png, jpeg, bmp, colours, 0, compress)))
@@ -53,7 +53,7 @@ namespace DesktopDemoTests
         [Fact]
         public void BlindUpdateKeepsSendingTheScreenAndShowsANewWindow()
         {
-            ServerProcess.Run("xsetroot", "-solid \"#2060c0\"");
+            ServerProcess.Background("#2060c0");
             using (new ServerProcess(null))
             using (ImageClient client = new ImageClient(ImageClient.Windows(1, 0, 0, 32, 1, 0)))
             {
