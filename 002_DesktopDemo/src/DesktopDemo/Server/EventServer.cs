@@ -46,12 +46,8 @@ namespace DesktopDemo.Server
         private const byte BUTTON_RIGHT = 2;
         private const byte BUTTON_MIDDLE = 3;
 
-        private const uint MOUSEEVENTF_LEFTDOWN = 0x0002;
-        private const uint MOUSEEVENTF_LEFTUP = 0x0004;
-        private const uint MOUSEEVENTF_RIGHTDOWN = 0x0008;
-        private const uint MOUSEEVENTF_RIGHTUP = 0x0010;
-        private const uint MOUSEEVENTF_MIDDLEDOWN = 0x0020;
-        private const uint MOUSEEVENTF_MIDDLEUP = 0x0040;
+        // MOUSEEVENTF_LEFTDOWN, RIGHTDOWN and MIDDLEDOWN, by button
+        private static readonly uint[] BUTTON_DOWN_FLAGS = { 0, 0x0002, 0x0008, 0x0020 };
         private const uint KEYEVENTF_KEYUP = 0x0002;
         #endregion
 
@@ -91,11 +87,6 @@ namespace DesktopDemo.Server
         /// </summary>
         public void StartServer()
         {
-            if (eventServerThread != null && eventServerThread.IsAlive)
-            {
-                log.WriteLog("message", "Event Server already running ");
-                return;
-            }
             try
             {
                 stopServer = false;
@@ -138,17 +129,7 @@ namespace DesktopDemo.Server
                 }
 
                 if (eventServerThread != null)
-                {
-                    if (eventServerThread != Thread.CurrentThread && eventServerThread.IsAlive)
-                    {
-                        if (!eventServerThread.Join(2000))
-                        {
-                            eventServerThread.Abort();
-                        }
-                        log.WriteLog("message", "Event Server Thread terminated ");
-                    }
-                    eventServerThread = null;
-                }
+                    eventServerThread.Join(2000);
             }
             catch (Exception e)
             {
@@ -201,28 +182,13 @@ namespace DesktopDemo.Server
                     return;
                 try
                 {
-                    int sent = 0;
-                    while (sent < packet.Length)
-                    {
-                        int n = socket.Send(packet, sent, packet.Length - sent, SocketFlags.None);
-                        if (n <= 0)
-                            break;
-                        sent += n;
-                    }
+                    socket.Send(packet);
                 }
                 catch (Exception e)
                 {
-                    // The client is gone; drop it so later sends do nothing and the
-                    // listener thread sees the end of the connection.
+                    // The client is gone; later sends do nothing.
                     log.WriteLog("Exception", "Event Server send failed " + e.Message);
                     socketForClient = null;
-                    try
-                    {
-                        socket.Shutdown(SocketShutdown.Both);
-                    }
-                    catch (Exception)
-                    {
-                    }
                 }
             }
         }
@@ -241,11 +207,6 @@ namespace DesktopDemo.Server
                         break;
                     log.WriteLog("waiting", "waiting for accepting event Socket");
                     socket = listener.AcceptSocket();
-                    if (stopServer)
-                    {
-                        socket.Close();
-                        break;
-                    }
                     lock (sendLock)
                     {
                         socketForClient = socket;
@@ -261,37 +222,12 @@ namespace DesktopDemo.Server
                     }
                     log.WriteLog("Client Status ", "event client is Disconnected ");
                 }
-                catch (ThreadAbortException)
-                {
-                    break;
-                }
                 catch (Exception e)
                 {
                     if (!stopServer)
-                    {
                         log.WriteLog("Exception:(" + e.Message + "):", e.ToString());
-                        // avoids spinning when the listener is broken
-                        Thread.Sleep(100);
-                    }
                 }
-                finally
-                {
-                    if (socket != null)
-                    {
-                        lock (sendLock)
-                        {
-                            if (socketForClient == socket)
-                                socketForClient = null;
-                        }
-                        try
-                        {
-                            socket.Close();
-                        }
-                        catch (Exception)
-                        {
-                        }
-                    }
-                }
+                closeClient();
             }
             log.WriteLog("message", "Event Server thread ended ");
         }
@@ -304,20 +240,7 @@ namespace DesktopDemo.Server
             int got = 0;
             while (got < packet.Length)
             {
-                int n = 0;
-                try
-                {
-                    n = socket.Receive(packet, got, packet.Length - got, SocketFlags.None);
-                }
-                catch (SocketException e)
-                {
-                    log.WriteLog("message", "Event client connection ended " + e.Message);
-                    return false;
-                }
-                catch (ObjectDisposedException)
-                {
-                    return false;
-                }
+                int n = socket.Receive(packet, got, packet.Length - got, SocketFlags.None);
                 if (n <= 0)
                     return false;
                 got += n;
@@ -334,23 +257,7 @@ namespace DesktopDemo.Server
                 socketForClient = null;
             }
             if (socket != null)
-            {
-                try
-                {
-                    socket.Shutdown(SocketShutdown.Both);
-                }
-                catch (Exception)
-                {
-                }
-                try
-                {
-                    socket.Close();
-                }
-                catch (Exception e)
-                {
-                    log.WriteLog("Exception", e.Message + '\n' + e.StackTrace);
-                }
-            }
+                socket.Close();
         }
         #endregion
 
@@ -377,50 +284,21 @@ namespace DesktopDemo.Server
                         break;
 
                     case EVT_SUSPEND:
-                        try
-                        {
-                            imageServer.clientSuspended();
-                        }
-                        catch (Exception e)
-                        {
-                            log.WriteLog("Exception", "clientSuspended " + e.Message + '\n' + e.StackTrace);
-                        }
+                        imageServer.clientSuspended();
                         break;
 
                     case EVT_RESUME:
-                        try
-                        {
-                            imageServer.clientResumed();
-                        }
-                        catch (Exception e)
-                        {
-                            log.WriteLog("Exception", "clientResumed " + e.Message + '\n' + e.StackTrace);
-                        }
+                        imageServer.clientResumed();
                         break;
 
                     case EVT_FULL_REFRESH:
-                        try
-                        {
-                            imageServer.SendFullScreenImage();
-                        }
-                        catch (Exception e)
-                        {
-                            log.WriteLog("Exception", "SendFullScreenImage " + e.Message + '\n' + e.StackTrace);
-                        }
-                        break;
-
-                    default:
-                        log.WriteLog("message", "Event Server unknown packet type " + type);
+                        imageServer.SendFullScreenImage();
                         break;
                 }
             }
-            catch (ThreadAbortException)
-            {
-                throw;
-            }
             catch (Exception e)
             {
-                // a failing native call must not drop the client
+                // a failing call must not drop the client
                 log.WriteLog("Exception", "Event Server packet " + type + " " + e.Message + '\n' + e.StackTrace);
             }
         }
@@ -434,23 +312,14 @@ namespace DesktopDemo.Server
                     break;
 
                 case EVT_MOUSE_DOWN:
-                    SetCursorPos(x, y);
-                    if (button == BUTTON_LEFT)
-                        mouse_event(MOUSEEVENTF_LEFTDOWN, 0, 0, 0, UIntPtr.Zero);
-                    else if (button == BUTTON_RIGHT)
-                        mouse_event(MOUSEEVENTF_RIGHTDOWN, 0, 0, 0, UIntPtr.Zero);
-                    else if (button == BUTTON_MIDDLE)
-                        mouse_event(MOUSEEVENTF_MIDDLEDOWN, 0, 0, 0, UIntPtr.Zero);
-                    break;
-
                 case EVT_MOUSE_UP:
                     SetCursorPos(x, y);
-                    if (button == BUTTON_LEFT)
-                        mouse_event(MOUSEEVENTF_LEFTUP, 0, 0, 0, UIntPtr.Zero);
-                    else if (button == BUTTON_RIGHT)
-                        mouse_event(MOUSEEVENTF_RIGHTUP, 0, 0, 0, UIntPtr.Zero);
-                    else if (button == BUTTON_MIDDLE)
-                        mouse_event(MOUSEEVENTF_MIDDLEUP, 0, 0, 0, UIntPtr.Zero);
+                    if (button >= BUTTON_LEFT && button <= BUTTON_MIDDLE)
+                    {
+                        // Each button's up flag is twice its down flag.
+                        uint flag = BUTTON_DOWN_FLAGS[button];
+                        mouse_event(type == EVT_MOUSE_DOWN ? flag : flag * 2, 0, 0, 0, UIntPtr.Zero);
+                    }
                     break;
 
                 case EVT_KEY_DOWN:
