@@ -86,7 +86,9 @@ namespace DesktopDemoTests
             using (ImageClient client = new ImageClient(ImageClient.Windows(1, 0, 0, 32, 0, 0)))
             {
                 client.ReadImage();
-                ServerProcess.WaitFor(() => UpdateMessageFilter.getInstance().connected, 5000);
+                // Updates flow before the test's own: a sender of an earlier in-process server
+                // that still waits takes one batch and ends.
+                CountUpdates(client, 500);
                 // The third rectangle joins the first, which then overlaps the second.
                 PostUpdate(0, 0, 600, 50);
                 PostUpdate(700, 0, 1000, 50);

@@ -95,7 +95,7 @@ namespace DesktopDemo
 
         private void settingsToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            new SettingsForm(this).ShowDialog();
+            new SettingsForm(this).Show();
         }
 
         public void stopVOIPServerToolStripMenuItem_Click(object sender, EventArgs e)
