@@ -25,6 +25,7 @@ namespace DesktopDemo
         private ImageServer imageServer;
         private EventServer eventServer;
         private VOIPConfiguration voipConfiguration = VOIPConfiguration.getInstance();
+        private bool audioServerStarted = false;
 
         public ServerMainForm()
         {
@@ -126,12 +127,16 @@ namespace DesktopDemo
         public void startAudioServer(bool start)
         {
             if (start)
-                AudioConnector.getInstance().StartAudioServer(AudioPort);
+                audioServerStarted = AudioConnector.getInstance().StartAudioServer(AudioPort);
         }
 
+        /// <summary>
+        /// Stops the capture of a started sound server; one that never started stays ready to.
+        /// </summary>
         public void stopAudioServer()
         {
-            AudioConnector.getInstance().StopAudioCapturing();
+            if (audioServerStarted)
+                AudioConnector.getInstance().StopAudioCapturing();
         }
 
         public void sendImageServerMMPermission(bool allowed)
