@@ -38,7 +38,7 @@ namespace WaveLib
 				m_Headers = new IntPtr[bufferCount];
 				for (int i = 0; i < bufferCount; i++)
 				{
-					m_Headers[i] = AllocHeader(bufferSize);
+					m_Headers[i] = WaveNative.AllocHeader(bufferSize);
 					WaveInHelper.Try(WaveNative.waveInPrepareHeader(m_WaveIn, m_Headers[i], HeaderSize));
 					WaveInHelper.Try(WaveNative.waveInAddBuffer(m_WaveIn, m_Headers[i], HeaderSize));
 				}
@@ -73,7 +73,7 @@ namespace WaveLib
 					if (m_Headers[i] == IntPtr.Zero)
 						continue;
 					WaveNative.waveInUnprepareHeader(m_WaveIn, m_Headers[i], HeaderSize);
-					FreeHeader(m_Headers[i]);
+					WaveNative.FreeHeader(m_Headers[i]);
 					m_Headers[i] = IntPtr.Zero;
 				}
 				WaveNative.waveInClose(m_WaveIn);
@@ -122,23 +122,6 @@ namespace WaveLib
 			{
 				Log.getInstance().WriteLog("WaveInRecorder :(" + e.Message + "):", e.StackTrace);
 			}
-		}
-
-		private static IntPtr AllocHeader(int size)
-		{
-			WaveNative.WaveHdr header = new WaveNative.WaveHdr();
-			header.lpData = Marshal.AllocHGlobal(size);
-			header.dwBufferLength = size;
-			IntPtr p = Marshal.AllocHGlobal(HeaderSize);
-			Marshal.StructureToPtr(header, p, false);
-			return p;
-		}
-
-		private static void FreeHeader(IntPtr p)
-		{
-			WaveNative.WaveHdr header = (WaveNative.WaveHdr)Marshal.PtrToStructure(p, typeof(WaveNative.WaveHdr));
-			Marshal.FreeHGlobal(header.lpData);
-			Marshal.FreeHGlobal(p);
 		}
 	}
 }

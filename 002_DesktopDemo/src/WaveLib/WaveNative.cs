@@ -78,5 +78,25 @@ namespace WaveLib
 		public static extern int waveOutWrite(IntPtr hwo, IntPtr pwh, int cbwh);
 		[DllImport(mmdll)]
 		public static extern int waveOutReset(IntPtr hwo);
+
+		/// <summary>
+		/// A WAVEHDR in unmanaged memory with a data buffer of size bytes; FreeHeader frees both.
+		/// </summary>
+		public static IntPtr AllocHeader(int size)
+		{
+			WaveHdr header = new WaveHdr();
+			header.lpData = Marshal.AllocHGlobal(size);
+			header.dwBufferLength = size;
+			IntPtr p = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WaveHdr)));
+			Marshal.StructureToPtr(header, p, false);
+			return p;
+		}
+
+		public static void FreeHeader(IntPtr p)
+		{
+			WaveHdr header = (WaveHdr)Marshal.PtrToStructure(p, typeof(WaveHdr));
+			Marshal.FreeHGlobal(header.lpData);
+			Marshal.FreeHGlobal(p);
+		}
 	}
 }

@@ -41,7 +41,7 @@ namespace WaveLib
 				m_Headers = new IntPtr[bufferCount];
 				for (int i = 0; i < bufferCount; i++)
 				{
-					m_Headers[i] = AllocHeader(bufferSize);
+					m_Headers[i] = WaveNative.AllocHeader(bufferSize);
 					WaveOutHelper.Try(WaveNative.waveOutPrepareHeader(m_WaveOut, m_Headers[i], HeaderSize));
 				}
 				for (int i = 0; i < bufferCount; i++)
@@ -76,7 +76,7 @@ namespace WaveLib
 					if (m_Headers[i] == IntPtr.Zero)
 						continue;
 					WaveNative.waveOutUnprepareHeader(m_WaveOut, m_Headers[i], HeaderSize);
-					FreeHeader(m_Headers[i]);
+					WaveNative.FreeHeader(m_Headers[i]);
 					m_Headers[i] = IntPtr.Zero;
 				}
 				WaveNative.waveOutClose(m_WaveOut);
@@ -131,23 +131,6 @@ namespace WaveLib
 				Log.getInstance().WriteLog("WaveOutPlayer :(" + e.Message + "):", e.StackTrace);
 			}
 			WaveOutHelper.Try(WaveNative.waveOutWrite(m_WaveOut, p, HeaderSize));
-		}
-
-		private static IntPtr AllocHeader(int size)
-		{
-			WaveNative.WaveHdr header = new WaveNative.WaveHdr();
-			header.lpData = Marshal.AllocHGlobal(size);
-			header.dwBufferLength = size;
-			IntPtr p = Marshal.AllocHGlobal(HeaderSize);
-			Marshal.StructureToPtr(header, p, false);
-			return p;
-		}
-
-		private static void FreeHeader(IntPtr p)
-		{
-			WaveNative.WaveHdr header = (WaveNative.WaveHdr)Marshal.PtrToStructure(p, typeof(WaveNative.WaveHdr));
-			Marshal.FreeHGlobal(header.lpData);
-			Marshal.FreeHGlobal(p);
 		}
 	}
 }

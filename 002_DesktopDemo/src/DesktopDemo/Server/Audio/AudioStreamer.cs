@@ -22,9 +22,6 @@ namespace DesktopDemo.Server.Audio
         private const int Channels = 1;
         private const int RecordBufferCount = 8;
         private const int PlayBufferCount = 4;
-        // Unplayed client sound beyond this (10 seconds) is dropped, oldest first.
-        private const int MaxQueuedBytes = SampleRate * 2 * 10;
-        private const int ClientWriteTimeout = 5000;
 
         private static AudioStreamer instance = null;
 
@@ -36,7 +33,6 @@ namespace DesktopDemo.Server.Audio
         private List<Stream> clients = new List<Stream>();
         private Queue<byte[]> received = new Queue<byte[]>();
         private int receivedOffset = 0;
-        private int receivedBytes = 0;
 
         private WaveInRecorder recorder = null;
         private WaveOutPlayer player = null;
@@ -62,8 +58,6 @@ namespace DesktopDemo.Server.Audio
         /// </summary>
         public void AddConnection(Stream stream)
         {
-            if (stream.CanTimeout)
-                stream.WriteTimeout = ClientWriteTimeout;
             lock (this.sync)
             {
                 this.clients.Add(stream);
@@ -128,7 +122,6 @@ namespace DesktopDemo.Server.Audio
                 this.clients.Clear();
                 this.received.Clear();
                 this.receivedOffset = 0;
-                this.receivedBytes = 0;
             }
             foreach (Stream stream in all)
                 CloseStream(stream);
@@ -142,9 +135,7 @@ namespace DesktopDemo.Server.Audio
         // Sound Buffer slider 0..7 gives 1 KB..8 KB buffers.
         private int GetBufferSize()
         {
-            int soundBufferCase = VOIPConfiguration.getInstance().soundBufferCase;
-            soundBufferCase = Math.Max(0, Math.Min(7, soundBufferCase));
-            return 1024 * (soundBufferCase + 1);
+            return 1024 * (VOIPConfiguration.getInstance().soundBufferCase + 1);
         }
 
         private void StartRecording()
@@ -246,7 +237,6 @@ namespace DesktopDemo.Server.Audio
                         this.receivedOffset = 0;
                     }
                 }
-                this.receivedBytes -= filled;
             }
             Marshal.Copy(buffer, 0, data, size);
         }
@@ -267,13 +257,6 @@ namespace DesktopDemo.Server.Audio
                     lock (this.sync)
                     {
                         this.received.Enqueue(chunk);
-                        this.receivedBytes += n;
-                        while (this.receivedBytes > MaxQueuedBytes)
-                        {
-                            byte[] oldest = this.received.Dequeue();
-                            this.receivedBytes -= oldest.Length - this.receivedOffset;
-                            this.receivedOffset = 0;
-                        }
                     }
                 }
             }
