@@ -25,7 +25,8 @@ namespace DesktopDemoTests
         [Fact]
         public void StartsWithItsWindowThenStopsAndExitsFromTheMenu()
         {
-            using (ServerProcess server = new ServerProcess(null))
+            // With Enable Sound saved on, Stop also ends the sound server's listener.
+            using (ServerProcess server = new ServerProcess("False False True 1 False 0"))
             {
                 Assert.Contains("image Server Start listener", server.Log);
                 string window = VisibleWindow("VOIP Server");
@@ -34,7 +35,8 @@ namespace DesktopDemoTests
                     client.ReadImage();
 
                 ClickMenu(window, 180);
-                ServerProcess.WaitFor(() => !ServerProcess.Listening(5555) && !ServerProcess.Listening(5556), 10000);
+                ServerProcess.WaitFor(() => !ServerProcess.Listening(5555) && !ServerProcess.Listening(5557), 10000);
+                System.Threading.Thread.Sleep(1000);
                 Assert.False(server.Process.HasExited);
                 ClickMenu(window, 280);
                 ServerProcess.WaitFor(() => server.Process.HasExited, 20000);
