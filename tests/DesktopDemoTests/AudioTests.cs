@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Windows.Forms;
 using DesktopDemo;
 using DesktopDemo.Server.Settings;
@@ -107,18 +106,13 @@ namespace DesktopDemoTests
             }
         }
 
-        static T Field<T>(object target, string name)
-        {
-            return (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
-        }
-
         // What Settings -> Save does with Enable Sound and Sound Buffer set so.
         static void Save(ServerMainForm form, bool sound, int buffer)
         {
             SettingsForm dialog = new SettingsForm(form);
-            Field<CheckBox>(dialog, "soundOpt").Checked = sound;
-            Field<TrackBar>(dialog, "tbSoundBuffer").Value = buffer;
-            typeof(SettingsForm).GetMethod("saveConfig_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { null, EventArgs.Empty });
+            InProcessServer.Field<CheckBox>(dialog, "soundOpt").Checked = sound;
+            InProcessServer.Field<TrackBar>(dialog, "tbSoundBuffer").Value = buffer;
+            InProcessServer.Click(dialog, "saveConfig_Click");
         }
 
         // In the test process, where the dialog's controls can be set.
