@@ -1,16 +1,20 @@
 /*
  * Stand-in for user32.dll: window-message ids, screen metrics, the single
- * window station "WinSta0" / desktop "Default", and mouse/keyboard input
- * injected into the X display ($DISPLAY) through the XTest extension.
+ * window station "WinSta0" / desktop "Default", mouse/keyboard input
+ * injected into the X display ($DISPLAY) through the XTest extension, and
+ * PostThreadMessage, with which the hook and mirror stand-ins post to the
+ * program's message loop.
  */
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
 #include <strings.h>
+#include <unistd.h>
 #include <pthread.h>
 #include <X11/Xlib.h>
 #include <X11/keysym.h>
 #include <X11/extensions/XTest.h>
+#include <X11/extensions/XRes.h>
 
 /* ---- RegisterWindowMessage ---- */
 
@@ -45,6 +49,70 @@ unsigned int RegisterWindowMessage(const char *name)
     }
     pthread_mutex_unlock(&msg_lock);
     return id;
+}
+
+/* ---- PostThreadMessage ---- */
+
+static pthread_mutex_t post_lock = PTHREAD_MUTEX_INITIALIZER;
+static Display *post_dpy;
+
+/* Whether a client of this process created the window (X-Resource extension). */
+static int own_window(Display *dpy, Window w)
+{
+    XResClientIdSpec spec = { w, XRES_CLIENT_ID_PID_MASK };
+    XResClientIdValue *ids = NULL;
+    long count = 0, i;
+    int own = 0;
+
+    if (XResQueryClientIds(dpy, 1, &spec, &count, &ids) != Success)
+        return 0;
+    for (i = 0; i < count; i++)
+        if (XResGetClientPid(&ids[i]) == getpid())
+            own = 1;
+    XResClientIdsDestroy(count, ids);
+    return own;
+}
+
+/*
+ * Mono's Windows Forms takes an X ClientMessage of type _SWF_PostMessageAtom,
+ * sent to one of its windows, as a posted message (l[0] the window, l[1] the
+ * message, l[2] WParam, l[3] LParam); the process's message filters see it.
+ * It goes to the first mapped top-level window of this process, whatever
+ * the thread id; 0 when there is none.
+ */
+int PostThreadMessage(unsigned int threadId, unsigned int msg, uintptr_t wParam, intptr_t lParam)
+{
+    Window root, parent, *children = NULL, target = None;
+    unsigned int count = 0, i;
+    XWindowAttributes attr;
+    XEvent ev;
+    (void)threadId;
+
+    pthread_mutex_lock(&post_lock);
+    if (post_dpy == NULL)
+        post_dpy = XOpenDisplay(NULL);
+    if (post_dpy != NULL && XQueryTree(post_dpy, DefaultRootWindow(post_dpy), &root, &parent, &children, &count)) {
+        for (i = 0; i < count && target == None; i++)
+            if (XGetWindowAttributes(post_dpy, children[i], &attr) && attr.map_state == IsViewable &&
+                own_window(post_dpy, children[i]))
+                target = children[i];
+        XFree(children);
+    }
+    if (target != None) {
+        memset(&ev, 0, sizeof ev);
+        ev.xclient.type = ClientMessage;
+        ev.xclient.window = target;
+        ev.xclient.message_type = XInternAtom(post_dpy, "_SWF_PostMessageAtom", False);
+        ev.xclient.format = 32;
+        ev.xclient.data.l[0] = (long)target;
+        ev.xclient.data.l[1] = (long)msg;
+        ev.xclient.data.l[2] = (long)wParam;
+        ev.xclient.data.l[3] = (long)lParam;
+        XSendEvent(post_dpy, target, False, 0, &ev);
+        XFlush(post_dpy);
+    }
+    pthread_mutex_unlock(&post_lock);
+    return target != None;
 }
 
 /* ---- Metrics and parameters ---- */
@@ -181,44 +249,22 @@ int SetCursorPos(int x, int y)
     return 1;
 }
 
-#define MOUSEEVENTF_MOVE       0x0001
 #define MOUSEEVENTF_LEFTDOWN   0x0002
 #define MOUSEEVENTF_LEFTUP     0x0004
 #define MOUSEEVENTF_RIGHTDOWN  0x0008
 #define MOUSEEVENTF_RIGHTUP    0x0010
 #define MOUSEEVENTF_MIDDLEDOWN 0x0020
 #define MOUSEEVENTF_MIDDLEUP   0x0040
-#define MOUSEEVENTF_ABSOLUTE   0x8000
 
-/* Maps a 0..65535 normalised coordinate onto 0..size-1. */
-static int normalised_to_pixel(unsigned int v, int size)
-{
-    long p = ((long)(v & 0xFFFF) * size) / 65536;
-    if (p < 0)
-        p = 0;
-    if (p > size - 1)
-        p = size - 1;
-    return (int)p;
-}
-
+/* Button presses and releases; the program moves the pointer with SetCursorPos. */
 void mouse_event(unsigned int flags, unsigned int dx, unsigned int dy, unsigned int data, uintptr_t extra)
 {
     Display *dpy;
-    (void)data; (void)extra;
+    (void)dx; (void)dy; (void)data; (void)extra;
 
     dpy = XOpenDisplay(NULL);
     if (dpy == NULL)
         return;
-    if (flags & MOUSEEVENTF_MOVE) {
-        int scr = DefaultScreen(dpy);
-        if (flags & MOUSEEVENTF_ABSOLUTE) {
-            int x = normalised_to_pixel(dx, DisplayWidth(dpy, scr));
-            int y = normalised_to_pixel(dy, DisplayHeight(dpy, scr));
-            XTestFakeMotionEvent(dpy, scr, x, y, CurrentTime);
-        } else {
-            XTestFakeRelativeMotionEvent(dpy, (int)dx, (int)dy, CurrentTime);
-        }
-    }
     if (flags & MOUSEEVENTF_LEFTDOWN)   XTestFakeButtonEvent(dpy, 1, True, CurrentTime);
     if (flags & MOUSEEVENTF_LEFTUP)     XTestFakeButtonEvent(dpy, 1, False, CurrentTime);
     if (flags & MOUSEEVENTF_RIGHTDOWN)  XTestFakeButtonEvent(dpy, 3, True, CurrentTime);

@@ -1,10 +1,7 @@
 using System;
 using System.Drawing;
-using System.IO;
 using System.Net.Sockets;
 using System.Windows.Forms;
-using DesktopDemo.Server;
-using DesktopDemo.Server.hook;
 using DesktopDemo.Settings;
 using Xunit;
 
@@ -98,13 +95,11 @@ namespace DesktopDemoTests
         }
 
         [Fact]
-        public void TheClientHearsOfSavedSettingsAndOfMouseMoves()
+        public void TheClientHearsOfSavedSettings()
         {
             using (InProcessServer server = new InProcessServer())
-            using (ImageClient images = new ImageClient(ImageClient.Windows(1, 0, 0, 32, 0, 0)))
             using (TcpClient client = new TcpClient())
             {
-                images.ReadImage();
                 bool accepted = DesktopDemo.Server.Settings.VOIPConfiguration.getInstance().eventsOpt;
                 NetworkStream stream = Connect(client, (byte)(accepted ? 1 : 0));
 
@@ -112,13 +107,23 @@ namespace DesktopDemoTests
                 InProcessServer.Field<CheckBox>(settings, "eventsOpt").Checked = !accepted;
                 InProcessServer.Click(settings, "saveConfig_Click");
                 Assert.Equal(new byte[] { 2, (byte)(accepted ? 0 : 1), 0, 0, 0 }, Read(stream));
-
-                ServerProcess.WaitFor(() => UpdateMessageFilter.getInstance().connected, 5000);
-                Message move = Message.Create(IntPtr.Zero, (int)ImageServer.WM_MOUSEMOVE, IntPtr.Zero, (IntPtr)(300 << 16 | 700));
-                UpdateMessageFilter.getInstance().PreFilterMessage(ref move);
-                Assert.Equal(new byte[] { 1, 700 & 0xff, 700 >> 8, 44, 1 }, Read(stream));
             }
-            File.Delete(".config");
+        }
+
+        [Fact]
+        public void TheClientOfAConnectedScreenHearsWhereThePointerMoves()
+        {
+            ServerProcess.Run("xdotool", "mousemove 5 5");
+            using (ServerProcess server = new ServerProcess(null))
+            using (ImageClient images = new ImageClient(ImageClient.Windows(1, 0, 0, 32, 0, 0)))
+            using (TcpClient client = new TcpClient())
+            {
+                images.ReadImage();
+                NetworkStream stream = Connect(client, 0);
+                ServerProcess.WaitFor(() => server.ReadFile("ClientConnected.voip") == "1", 10000);
+                ServerProcess.Run("xdotool", "mousemove 321 234");
+                Assert.Equal(new byte[] { 1, 321 & 0xff, 321 >> 8, 234, 0 }, Read(stream));
+            }
         }
 
         [Fact]
@@ -129,8 +134,11 @@ namespace DesktopDemoTests
             using (TcpClient client = new TcpClient())
             {
                 images.ReadImage();
+                images.Drain();
                 NetworkStream stream = Connect(client, 0);
                 Send(stream, 6, 0, 0, 0);
+                System.Threading.Thread.Sleep(1000);
+                Assert.Equal(0, images.Client.Available);
                 Send(stream, 7, 0, 0, 0);
                 Assert.Equal(Screen.PrimaryScreen.Bounds.Size, images.ReadImage().Size);
                 Send(stream, 8, 0, 0, 0);

@@ -80,6 +80,13 @@ namespace DesktopDemoTests
             return ReadImage(out position, out encoding);
         }
 
+        /// <summary>Reads the images that come until none has come for a second.</summary>
+        public void Drain()
+        {
+            while (Client.Client.Poll(1000000, SelectMode.SelectRead))
+                ReadImage();
+        }
+
         public void Dispose()
         {
             Client.Close();

@@ -38,6 +38,8 @@ namespace DesktopDemoTests
                 ServerProcess.WaitFor(() => !ServerProcess.Listening(5555) && !ServerProcess.Listening(5557), 10000);
                 System.Threading.Thread.Sleep(1000);
                 Assert.False(server.Process.HasExited);
+                // The connection's balloon still shows: its thread must not hold the process.
+                Assert.NotEqual("", VisibleWindow("Balloon"));
                 ClickMenu(window, 280);
                 ServerProcess.WaitFor(() => server.Process.HasExited, 20000);
             }
@@ -46,11 +48,11 @@ namespace DesktopDemoTests
         [Fact]
         public void SettingsDialogShowsSavesAndRestoresTheConfiguration()
         {
-            File.WriteAllText(".config", "True\nFalse\nFalse\n2\nFalse\n5\n");
             VOIPConfiguration configuration = VOIPConfiguration.getInstance();
-            configuration.readFromFile();
             using (InProcessServer server = new InProcessServer())
             {
+                File.WriteAllText(".config", "True\nFalse\nFalse\n2\nFalse\n5\n");
+                configuration.readFromFile();
                 SettingsForm dialog = new SettingsForm(server.Form);
                 CheckBox multiMonitor = InProcessServer.Field<CheckBox>(dialog, "multiMonitorOpt");
                 CheckBox events = InProcessServer.Field<CheckBox>(dialog, "eventsOpt");
@@ -85,7 +87,6 @@ namespace DesktopDemoTests
                 Assert.False(configuration.multiMonitor);
                 Assert.Equal(150, ImageNetworkSender.TimeOutForTimer);
             }
-            File.Delete(".config");
         }
 
         [Fact]

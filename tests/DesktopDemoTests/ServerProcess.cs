@@ -34,6 +34,9 @@ namespace DesktopDemoTests
                     start.EnvironmentVariables[pair.Key] = pair.Value;
             Process = Process.Start(start);
             WaitFor(() => Listening(5555), 30000);
+            // Started with its window on this display: the hooks post their messages through it.
+            if (arguments == "" && environment == null)
+                WaitFor(() => Run("xdotool", "search --onlyvisible --name \"^VOIP Server$\"") != "", 30000);
         }
 
         public string Log

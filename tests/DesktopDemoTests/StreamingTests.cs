@@ -21,6 +21,27 @@ namespace DesktopDemoTests
                         "expected " + expected + " but got " + actual);
         }
 
+        /// <summary>
+        /// Reads images until one shows the colour at the point of the screen; fails after 20.
+        /// </summary>
+        internal static void AwaitColour(ImageClient client, Point point, Color colour)
+        {
+            for (int i = 0; i < 20; i++)
+            {
+                Point position;
+                byte encoding;
+                Bitmap image = client.ReadImage(out position, out encoding);
+                Rectangle area = new Rectangle(position, image.Size);
+                if (area.Contains(point))
+                {
+                    Color pixel = image.GetPixel(point.X - position.X, point.Y - position.Y);
+                    if (Math.Abs(colour.R - pixel.R) < 16 && Math.Abs(colour.G - pixel.G) < 16 && Math.Abs(colour.B - pixel.B) < 16)
+                        return;
+                }
+            }
+            Assert.Fail("no image showed " + colour + " at " + point);
+        }
+
         static void PostUpdate(int left, int top, int right, int bottom)
         {
             Message message = Message.Create(IntPtr.Zero, (int)ImageServer.RDT_PRIOR_UPDATE_MSG, (IntPtr)(top << 16 | left), (IntPtr)(bottom << 16 | right));
@@ -76,6 +97,22 @@ namespace DesktopDemoTests
                     }
                     AssertColour(Color.Red, image.GetPixel(500, 400));
                 }
+            }
+        }
+
+        [Fact]
+        public void WithoutBlindUpdateTheHookSendsWhatChangesOnTheScreen()
+        {
+            ServerProcess.Background("#2060c0");
+            Rectangle screen = Screen.PrimaryScreen.Bounds;
+            using (ServerProcess server = new ServerProcess(null))
+            using (ImageClient client = new ImageClient(ImageClient.Windows(1, 0, 0, 32, 0, 0)))
+            {
+                client.ReadImage();
+                // Updates count from when the server has counted the client, after the first image.
+                ServerProcess.WaitFor(() => server.ReadFile("ClientConnected.voip") == "1", 10000);
+                ServerProcess.Background("#c06020");
+                AwaitColour(client, new Point(screen.Width / 2, screen.Height - 200), Color.FromArgb(0xc0, 0x60, 0x20));
             }
         }
 
@@ -174,23 +211,27 @@ namespace DesktopDemoTests
         }
 
         [Fact]
-        public void AfterADisconnectTheNextClientIsServedAndCounted()
+        public void AfterADisconnectAScreenChangeLetsTheNextClientIn()
         {
+            Rectangle screen = Screen.PrimaryScreen.Bounds;
             using (ServerProcess server = new ServerProcess(null))
             {
-                using (ImageClient client = new ImageClient(ImageClient.Windows(1, 0, 0, 32, 1, 0)))
+                for (int i = 0; i < 2; i++)
                 {
-                    client.ReadImage();
-                    ServerProcess.WaitFor(() => server.ReadFile("ClientConnected.voip") == "1", 10000);
-                }
-                ServerProcess.WaitFor(() => server.ReadFile("ClientConnected.voip") == "0", 15000);
-                Rectangle screen = Screen.PrimaryScreen.Bounds;
-                using (ImageClient client = new ImageClient(ImageClient.Linux(screen.Width, screen.Height)))
-                {
-                    Assert.Equal(1, client.Monitors);
-                    Assert.Equal(screen.Size, new Size(client.Width, client.Height));
-                    Assert.Equal(screen.Size, client.ReadImage().Size);
-                    ServerProcess.WaitFor(() => server.ReadFile("ClientConnected.voip") == "1", 10000);
+                    using (ImageClient client = new ImageClient(ImageClient.Windows(1, 0, 0, 32, 0, 0)))
+                    {
+                        Assert.Equal(1, client.Monitors);
+                        Assert.Equal(screen.Size, new Size(client.Width, client.Height));
+                        Assert.Equal(screen.Size, client.ReadImage().Size);
+                        ServerProcess.WaitFor(() => server.ReadFile("ClientConnected.voip") == "1", 10000);
+                    }
+                    // Without blind update the server sees that the client has gone when a send fails.
+                    int changes = 0;
+                    ServerProcess.WaitFor(() =>
+                    {
+                        ServerProcess.Background(changes++ % 2 == 0 ? "#102030" : "#203010");
+                        return server.ReadFile("ClientConnected.voip") == "0";
+                    }, 15000);
                 }
             }
         }

@@ -511,7 +511,7 @@ namespace DesktopDemo.Server
                     log.WriteLog("message", "Client Connected from " + (((IPEndPoint)socketForClient.RemoteEndPoint).Address.ToString()));
                     clientConnectedFrom = "Video Over IP Client\nConnected from\n" + (((IPEndPoint)socketForClient.RemoteEndPoint).Address.ToString());
                     strIpAddress = (((IPEndPoint)socketForClient.RemoteEndPoint).Address.ToString());
-                    new Thread(new ThreadStart(showTrayicon)).Start();
+                    new Thread(new ThreadStart(showTrayicon)) { IsBackground = true }.Start();
                     #region begin handshake
                     log.WriteLog("msg", "client is accepted");
                     if (!start)

@@ -64,6 +64,7 @@ namespace DesktopDemo.Server.utility
         public void sendPacket(ImageContainer packet)
         {
             Send(packet.GetArray());
+            packet.ClearArray();
         }
 
         public void sendNoofMonitors(short noOfMonitors)
