@@ -35,11 +35,6 @@ int DisconnectRDPSession(void)
     return 1;
 }
 
-int LockWorkStation(void)
-{
-    return 1;
-}
-
 int getCurrentSessionID(void)
 {
     return 0;

@@ -10,8 +10,8 @@
  * Output: appends each written buffer to $WINMM_WAVEOUT_FILE when it starts
  * playing (dropped when unset) and returns it after len/nAvgBytesPerSec.
  *
- * Every open device has its own thread, which makes all CALLBACK_FUNCTION
- * callbacks (WIM_OPEN/DATA/CLOSE, WOM_OPEN/DONE/CLOSE). waveInReset and
+ * Opens take a CALLBACK_FUNCTION only. Every open device has its own thread,
+ * which makes the callbacks (WIM_DATA, WOM_DONE). waveInReset and
  * waveOutReset hand back the queued buffers (WHDR_DONE, dwBytesRecorded = what
  * was recorded so far) through that thread before they return.
  */
@@ -33,21 +33,15 @@
 #define WAVERR_UNPREPARED 34
 
 #define WAVE_MAPPER 0xFFFFFFFFu
-#define WAVE_FORMAT_QUERY 0x0001
 #define WAVE_FORMAT_PCM 1
 #define CALLBACK_TYPEMASK 0x00070000
-#define CALLBACK_NULL 0x00000000
 #define CALLBACK_FUNCTION 0x00030000
 
 #define WHDR_DONE 0x00000001
 #define WHDR_PREPARED 0x00000002
 #define WHDR_INQUEUE 0x00000010
 
-#define WOM_OPEN 0x3BB
-#define WOM_CLOSE 0x3BC
 #define WOM_DONE 0x3BD
-#define WIM_OPEN 0x3BE
-#define WIM_CLOSE 0x3BF
 #define WIM_DATA 0x3C0
 
 #define DEVICE_MAGIC 0x57415645u
@@ -126,8 +120,6 @@ static void wait_until(device *dev, double until)
 /* Called with the lock held; releases it around the callback. */
 static void notify(device *dev, unsigned int msg, WAVEHDR *hdr)
 {
-    if (dev->callback == NULL)
-        return;
     pthread_mutex_unlock(&dev->lock);
     dev->callback(dev, msg, dev->instance, (uintptr_t)hdr, 0);
     pthread_mutex_lock(&dev->lock);
@@ -258,7 +250,6 @@ static void *device_thread(void *arg)
     device *dev = arg;
 
     pthread_mutex_lock(&dev->lock);
-    notify(dev, dev->input ? WIM_OPEN : WOM_OPEN, NULL);
     while (!dev->quit)
     {
         if (dev->resets_done != dev->resets_asked)
@@ -281,7 +272,6 @@ static void *device_thread(void *arg)
         else
             pthread_cond_wait(&dev->wake, &dev->lock);
     }
-    notify(dev, dev->input ? WIM_CLOSE : WOM_CLOSE, NULL);
     pthread_mutex_unlock(&dev->lock);
     return NULL;
 }
@@ -308,9 +298,7 @@ static MMRESULT open_device(void **phandle, unsigned int id, const WAVEFORMATEX 
         return MMSYSERR_INVALPARAM;
     if (fmt->wFormatTag != WAVE_FORMAT_PCM || fmt->nAvgBytesPerSec == 0 || fmt->nBlockAlign == 0)
         return WAVERR_BADFORMAT;
-    if (flags & WAVE_FORMAT_QUERY)
-        return MMSYSERR_NOERROR;
-    if ((flags & CALLBACK_TYPEMASK) != CALLBACK_FUNCTION && (flags & CALLBACK_TYPEMASK) != CALLBACK_NULL)
+    if ((flags & CALLBACK_TYPEMASK) != CALLBACK_FUNCTION)
         return MMSYSERR_NOTSUPPORTED;
     if (phandle == NULL)
         return MMSYSERR_INVALPARAM;
@@ -321,8 +309,7 @@ static MMRESULT open_device(void **phandle, unsigned int id, const WAVEFORMATEX 
     dev->magic = DEVICE_MAGIC;
     dev->input = input;
     dev->fmt = *fmt;
-    if ((flags & CALLBACK_TYPEMASK) == CALLBACK_FUNCTION)
-        dev->callback = (WAVECALLBACK)callback;
+    dev->callback = (WAVECALLBACK)callback;
     dev->instance = instance;
     if (path != NULL && path[0] != '\0')
         dev->file = fopen(path, input ? "rb" : "ab");
