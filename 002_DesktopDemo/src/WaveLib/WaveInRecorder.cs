@@ -105,8 +105,7 @@ namespace WaveLib
 						break;
 					try
 					{
-						if (m_DoneProc != null)
-							m_DoneProc(header.lpData, header.dwBytesRecorded);
+						m_DoneProc(header.lpData, header.dwBytesRecorded);
 					}
 					catch (Exception e)
 					{

@@ -121,10 +121,7 @@ namespace WaveLib
 			WaveNative.WaveHdr header = (WaveNative.WaveHdr)Marshal.PtrToStructure(p, typeof(WaveNative.WaveHdr));
 			try
 			{
-				if (m_FillProc != null)
-					m_FillProc(header.lpData, m_BufferSize);
-				else
-					Marshal.Copy(new byte[m_BufferSize], 0, header.lpData, m_BufferSize);
+				m_FillProc(header.lpData, m_BufferSize);
 			}
 			catch (Exception e)
 			{

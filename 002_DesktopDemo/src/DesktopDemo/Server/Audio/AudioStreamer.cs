@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -30,8 +30,8 @@ namespace DesktopDemo.Server.Audio
         // Guards recorder, player and paused.
         private readonly object deviceLock = new object();
 
-        private List<Stream> clients = new List<Stream>();
-        private Queue<byte[]> received = new Queue<byte[]>();
+        private ArrayList clients = new ArrayList();
+        private Queue received = new Queue();
         private int receivedOffset = 0;
 
         private WaveInRecorder recorder = null;
@@ -118,7 +118,7 @@ namespace DesktopDemo.Server.Audio
             Stream[] all;
             lock (this.sync)
             {
-                all = this.clients.ToArray();
+                all = (Stream[])this.clients.ToArray(typeof(Stream));
                 this.clients.Clear();
                 this.received.Clear();
                 this.receivedOffset = 0;
@@ -190,8 +190,6 @@ namespace DesktopDemo.Server.Audio
         // Recorder thread: one recorded buffer to every client.
         private void DataArrived(IntPtr data, int size)
         {
-            if (size <= 0)
-                return;
             byte[] packet = new byte[4 + size];
             packet[0] = (byte)size;
             packet[1] = (byte)(size >> 8);
@@ -202,7 +200,7 @@ namespace DesktopDemo.Server.Audio
             Stream[] targets;
             lock (this.sync)
             {
-                targets = this.clients.ToArray();
+                targets = (Stream[])this.clients.ToArray(typeof(Stream));
             }
             foreach (Stream stream in targets)
             {
@@ -226,7 +224,7 @@ namespace DesktopDemo.Server.Audio
             {
                 while (filled < size && this.received.Count > 0)
                 {
-                    byte[] chunk = this.received.Peek();
+                    byte[] chunk = (byte[])this.received.Peek();
                     int n = Math.Min(chunk.Length - this.receivedOffset, size - filled);
                     Array.Copy(chunk, this.receivedOffset, buffer, filled, n);
                     filled += n;
@@ -272,7 +270,8 @@ namespace DesktopDemo.Server.Audio
             bool removed;
             lock (this.sync)
             {
-                removed = this.clients.Remove(stream);
+                removed = this.clients.Contains(stream);
+                this.clients.Remove(stream);
             }
             CloseStream(stream);
             if (removed)

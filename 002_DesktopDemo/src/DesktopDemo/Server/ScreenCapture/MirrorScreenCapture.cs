@@ -28,7 +28,7 @@ namespace DesktopDemo.Server.ScreenCapture
         {
             Rectangle area = Rectangle.Intersect(new Rectangle(left, top, right - left, bottom - top),
                                                  new Rectangle(0, 0, renderer.Width, renderer.Height));
-            if (area.Width <= 0 || area.Height <= 0 || renderer.ScreenPointer == IntPtr.Zero)
+            if (area.Width <= 0 || area.Height <= 0)
                 return null;
             Bitmap bitmap = new Bitmap(area.Width, area.Height, PixelFormat.Format32bppRgb);
             BitmapData data = bitmap.LockBits(new Rectangle(0, 0, area.Width, area.Height), ImageLockMode.WriteOnly, PixelFormat.Format32bppRgb);

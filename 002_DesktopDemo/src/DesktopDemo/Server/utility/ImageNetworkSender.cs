@@ -258,8 +258,6 @@ namespace DesktopDemo.Server.utility
                 Rectangle bounds = Rectangle.Empty;
                 foreach (Rectangle piece in pieces)
                 {
-                    if (piece.Width <= 0 || piece.Height <= 0)
-                        continue;
                     area += piece.Width * piece.Height;
                     bounds = bounds.IsEmpty ? piece : Rectangle.Union(bounds, piece);
                 }
@@ -300,8 +298,6 @@ namespace DesktopDemo.Server.utility
         /// </summary>
         private void SendRectangle(Rectangle rectangle)
         {
-            if (rectangle.Width <= 0 || rectangle.Height <= 0)
-                return;
             lock (sendLock)
             {
                 if (!connected)
