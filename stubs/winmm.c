@@ -10,7 +10,8 @@
  * Output: appends each written buffer to $WINMM_WAVEOUT_FILE when it starts
  * playing (dropped when unset) and returns it after len/nAvgBytesPerSec.
  *
- * Opens take a CALLBACK_FUNCTION only. Every open device has its own thread,
+ * Opens take a CALLBACK_FUNCTION and a PCM format; the calls are not checked
+ * for other uses. Every open device has its own thread,
  * which makes the callbacks (WIM_DATA, WOM_DONE). waveInReset and
  * waveOutReset hand back the queued buffers (WHDR_DONE, dwBytesRecorded = what
  * was recorded so far) through that thread before they return.
@@ -23,19 +24,8 @@
 #include <time.h>
 
 #define MMSYSERR_NOERROR 0
-#define MMSYSERR_BADDEVICEID 2
-#define MMSYSERR_INVALHANDLE 5
 #define MMSYSERR_NOMEM 7
-#define MMSYSERR_NOTSUPPORTED 8
-#define MMSYSERR_INVALPARAM 11
-#define WAVERR_BADFORMAT 32
 #define WAVERR_STILLPLAYING 33
-#define WAVERR_UNPREPARED 34
-
-#define WAVE_MAPPER 0xFFFFFFFFu
-#define WAVE_FORMAT_PCM 1
-#define CALLBACK_TYPEMASK 0x00070000
-#define CALLBACK_FUNCTION 0x00030000
 
 #define WHDR_DONE 0x00000001
 #define WHDR_PREPARED 0x00000002
@@ -43,8 +33,6 @@
 
 #define WOM_DONE 0x3BD
 #define WIM_DATA 0x3C0
-
-#define DEVICE_MAGIC 0x57415645u
 
 typedef unsigned int MMRESULT;
 
@@ -76,7 +64,6 @@ typedef void (*WAVECALLBACK)(void *handle, unsigned int msg, uintptr_t instance,
 
 typedef struct
 {
-    uint32_t magic;
     int input;
     WAVEFORMATEX fmt;
     WAVECALLBACK callback;
@@ -276,37 +263,16 @@ static void *device_thread(void *arg)
     return NULL;
 }
 
-static device *get_device(void *handle, int input)
-{
-    device *dev = handle;
-
-    if (dev == NULL || dev->magic != DEVICE_MAGIC || dev->input != input)
-        return NULL;
-    return dev;
-}
-
-static MMRESULT open_device(void **phandle, unsigned int id, const WAVEFORMATEX *fmt,
-                            uintptr_t callback, uintptr_t instance, uint32_t flags, int input)
+static MMRESULT open_device(device **phandle, const WAVEFORMATEX *fmt,
+                            uintptr_t callback, uintptr_t instance, int input)
 {
     const char *path = getenv(input ? "WINMM_WAVEIN_FILE" : "WINMM_WAVEOUT_FILE");
     pthread_condattr_t attr;
     device *dev;
 
-    if (id != 0 && id != WAVE_MAPPER)
-        return MMSYSERR_BADDEVICEID;
-    if (fmt == NULL)
-        return MMSYSERR_INVALPARAM;
-    if (fmt->wFormatTag != WAVE_FORMAT_PCM || fmt->nAvgBytesPerSec == 0 || fmt->nBlockAlign == 0)
-        return WAVERR_BADFORMAT;
-    if ((flags & CALLBACK_TYPEMASK) != CALLBACK_FUNCTION)
-        return MMSYSERR_NOTSUPPORTED;
-    if (phandle == NULL)
-        return MMSYSERR_INVALPARAM;
-
     dev = calloc(1, sizeof *dev);
     if (dev == NULL)
         return MMSYSERR_NOMEM;
-    dev->magic = DEVICE_MAGIC;
     dev->input = input;
     dev->fmt = *fmt;
     dev->callback = (WAVECALLBACK)callback;
@@ -330,12 +296,8 @@ static MMRESULT open_device(void **phandle, unsigned int id, const WAVEFORMATEX 
     return MMSYSERR_NOERROR;
 }
 
-static MMRESULT close_device(void *handle, int input)
+static MMRESULT close_device(device *dev)
 {
-    device *dev = get_device(handle, input);
-
-    if (dev == NULL)
-        return MMSYSERR_INVALHANDLE;
     pthread_mutex_lock(&dev->lock);
     if (dev->head != NULL)
     {
@@ -351,21 +313,12 @@ static MMRESULT close_device(void *handle, int input)
     pthread_mutex_destroy(&dev->lock);
     pthread_cond_destroy(&dev->wake);
     pthread_cond_destroy(&dev->handled);
-    dev->magic = 0;
     free(dev);
     return MMSYSERR_NOERROR;
 }
 
-static MMRESULT prepare_header(void *handle, WAVEHDR *hdr, unsigned int size, int input, int prepare)
+static MMRESULT prepare_header(WAVEHDR *hdr, int prepare)
 {
-    device *dev = get_device(handle, input);
-
-    if (dev == NULL)
-        return MMSYSERR_INVALHANDLE;
-    if (hdr == NULL || size < sizeof(WAVEHDR) || (prepare && hdr->lpData == NULL))
-        return MMSYSERR_INVALPARAM;
-    if (hdr->dwFlags & WHDR_INQUEUE)
-        return WAVERR_STILLPLAYING;
     if (prepare)
         hdr->dwFlags |= WHDR_PREPARED;
     else
@@ -373,21 +326,11 @@ static MMRESULT prepare_header(void *handle, WAVEHDR *hdr, unsigned int size, in
     return MMSYSERR_NOERROR;
 }
 
-static MMRESULT queue_buffer(void *handle, WAVEHDR *hdr, unsigned int size, int input)
+static MMRESULT queue_buffer(device *dev, WAVEHDR *hdr)
 {
-    device *dev = get_device(handle, input);
-
-    if (dev == NULL)
-        return MMSYSERR_INVALHANDLE;
-    if (hdr == NULL || size < sizeof(WAVEHDR))
-        return MMSYSERR_INVALPARAM;
-    if (!(hdr->dwFlags & WHDR_PREPARED))
-        return WAVERR_UNPREPARED;
-    if (hdr->dwFlags & WHDR_INQUEUE)
-        return WAVERR_STILLPLAYING;
     pthread_mutex_lock(&dev->lock);
     hdr->dwFlags = (hdr->dwFlags & ~WHDR_DONE) | WHDR_INQUEUE;
-    if (input)
+    if (dev->input)
         hdr->dwBytesRecorded = 0;
     hdr->lpNext = NULL;
     if (dev->tail != NULL)
@@ -401,13 +344,10 @@ static MMRESULT queue_buffer(void *handle, WAVEHDR *hdr, unsigned int size, int 
 }
 
 /* Stops the device and waits until its thread has returned every queued buffer. */
-static MMRESULT reset_device(void *handle, int input)
+static MMRESULT reset_device(device *dev)
 {
-    device *dev = get_device(handle, input);
     unsigned long ticket;
 
-    if (dev == NULL)
-        return MMSYSERR_INVALHANDLE;
     pthread_mutex_lock(&dev->lock);
     ticket = ++dev->resets_asked;
     pthread_cond_signal(&dev->wake);
@@ -424,38 +364,34 @@ unsigned int waveInGetNumDevs(void)
     return 1;
 }
 
-MMRESULT waveInOpen(void **phwi, unsigned int uDeviceID, const WAVEFORMATEX *pwfx,
+MMRESULT waveInOpen(device **phwi, unsigned int uDeviceID, const WAVEFORMATEX *pwfx,
                     uintptr_t dwCallback, uintptr_t dwInstance, uint32_t fdwOpen)
 {
-    return open_device(phwi, uDeviceID, pwfx, dwCallback, dwInstance, fdwOpen, 1);
+    return open_device(phwi, pwfx, dwCallback, dwInstance, 1);
 }
 
-MMRESULT waveInClose(void *hwi)
+MMRESULT waveInClose(device *hwi)
 {
-    return close_device(hwi, 1);
+    return close_device(hwi);
 }
 
-MMRESULT waveInPrepareHeader(void *hwi, WAVEHDR *pwh, unsigned int cbwh)
+MMRESULT waveInPrepareHeader(device *hwi, WAVEHDR *pwh, unsigned int cbwh)
 {
-    return prepare_header(hwi, pwh, cbwh, 1, 1);
+    return prepare_header(pwh, 1);
 }
 
-MMRESULT waveInUnprepareHeader(void *hwi, WAVEHDR *pwh, unsigned int cbwh)
+MMRESULT waveInUnprepareHeader(device *hwi, WAVEHDR *pwh, unsigned int cbwh)
 {
-    return prepare_header(hwi, pwh, cbwh, 1, 0);
+    return prepare_header(pwh, 0);
 }
 
-MMRESULT waveInAddBuffer(void *hwi, WAVEHDR *pwh, unsigned int cbwh)
+MMRESULT waveInAddBuffer(device *hwi, WAVEHDR *pwh, unsigned int cbwh)
 {
-    return queue_buffer(hwi, pwh, cbwh, 1);
+    return queue_buffer(hwi, pwh);
 }
 
-MMRESULT waveInStart(void *hwi)
+MMRESULT waveInStart(device *dev)
 {
-    device *dev = get_device(hwi, 1);
-
-    if (dev == NULL)
-        return MMSYSERR_INVALHANDLE;
     pthread_mutex_lock(&dev->lock);
     if (!dev->running)
     {
@@ -468,40 +404,40 @@ MMRESULT waveInStart(void *hwi)
     return MMSYSERR_NOERROR;
 }
 
-MMRESULT waveInReset(void *hwi)
+MMRESULT waveInReset(device *hwi)
 {
-    return reset_device(hwi, 1);
+    return reset_device(hwi);
 }
 
 /* ---- waveOut ---- */
 
-MMRESULT waveOutOpen(void **phwo, unsigned int uDeviceID, const WAVEFORMATEX *pwfx,
+MMRESULT waveOutOpen(device **phwo, unsigned int uDeviceID, const WAVEFORMATEX *pwfx,
                      uintptr_t dwCallback, uintptr_t dwInstance, uint32_t fdwOpen)
 {
-    return open_device(phwo, uDeviceID, pwfx, dwCallback, dwInstance, fdwOpen, 0);
+    return open_device(phwo, pwfx, dwCallback, dwInstance, 0);
 }
 
-MMRESULT waveOutClose(void *hwo)
+MMRESULT waveOutClose(device *hwo)
 {
-    return close_device(hwo, 0);
+    return close_device(hwo);
 }
 
-MMRESULT waveOutPrepareHeader(void *hwo, WAVEHDR *pwh, unsigned int cbwh)
+MMRESULT waveOutPrepareHeader(device *hwo, WAVEHDR *pwh, unsigned int cbwh)
 {
-    return prepare_header(hwo, pwh, cbwh, 0, 1);
+    return prepare_header(pwh, 1);
 }
 
-MMRESULT waveOutUnprepareHeader(void *hwo, WAVEHDR *pwh, unsigned int cbwh)
+MMRESULT waveOutUnprepareHeader(device *hwo, WAVEHDR *pwh, unsigned int cbwh)
 {
-    return prepare_header(hwo, pwh, cbwh, 0, 0);
+    return prepare_header(pwh, 0);
 }
 
-MMRESULT waveOutWrite(void *hwo, WAVEHDR *pwh, unsigned int cbwh)
+MMRESULT waveOutWrite(device *hwo, WAVEHDR *pwh, unsigned int cbwh)
 {
-    return queue_buffer(hwo, pwh, cbwh, 0);
+    return queue_buffer(hwo, pwh);
 }
 
-MMRESULT waveOutReset(void *hwo)
+MMRESULT waveOutReset(device *hwo)
 {
-    return reset_device(hwo, 0);
+    return reset_device(hwo);
 }
