@@ -15,10 +15,14 @@ namespace DesktopDemoTests
     {
         static readonly Color Background = Color.FromArgb(0x20, 0x60, 0xc0);
 
+        static bool Near(Color expected, Color actual)
+        {
+            return Math.Abs(expected.R - actual.R) < 16 && Math.Abs(expected.G - actual.G) < 16 && Math.Abs(expected.B - actual.B) < 16;
+        }
+
         static void AssertColour(Color expected, Color actual)
         {
-            Assert.True(Math.Abs(expected.R - actual.R) < 16 && Math.Abs(expected.G - actual.G) < 16 && Math.Abs(expected.B - actual.B) < 16,
-                        "expected " + expected + " but got " + actual);
+            Assert.True(Near(expected, actual), "expected " + expected + " but got " + actual);
         }
 
         /// <summary>
@@ -32,12 +36,8 @@ namespace DesktopDemoTests
                 byte encoding;
                 Bitmap image = client.ReadImage(out position, out encoding);
                 Rectangle area = new Rectangle(position, image.Size);
-                if (area.Contains(point))
-                {
-                    Color pixel = image.GetPixel(point.X - position.X, point.Y - position.Y);
-                    if (Math.Abs(colour.R - pixel.R) < 16 && Math.Abs(colour.G - pixel.G) < 16 && Math.Abs(colour.B - pixel.B) < 16)
-                        return;
-                }
+                if (area.Contains(point) && Near(colour, image.GetPixel(point.X - position.X, point.Y - position.Y)))
+                    return;
             }
             Assert.Fail("no image showed " + colour + " at " + point);
         }
