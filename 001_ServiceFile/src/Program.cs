@@ -43,12 +43,12 @@ namespace ServiceFile
 
                 twConfig.WriteLine("Restart = Yes");
 
-                // An exception before this line is swallowed by the empty catch, leaving the file
-                // open and possibly half written with no message.
                 twConfig.Close();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Console.Error.WriteLine(ex.Message);
+                Environment.ExitCode = 1;
             }
         }
     }

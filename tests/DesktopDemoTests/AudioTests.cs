@@ -145,6 +145,12 @@ namespace DesktopDemoTests
                     Save(form, true, 7);
                     Assert.Equal(8192, Piece(client).Length);
                 }
+
+                // After Stop VOIP Server, a Save with it on starts the sound server again.
+                form.stopVOIPServerToolStripMenuItem_Click(null, null);
+                Save(form, true, 0);
+                using (TcpClient client = Connect())
+                    Assert.Equal(1024, Piece(client).Length);
             }
             finally
             {

@@ -129,7 +129,7 @@ namespace DesktopDemoTests
         [Fact]
         public void AfterResumeAndRefreshTheClientGetsAFullImage()
         {
-            using (new ServerProcess(null))
+            using (ServerProcess server = new ServerProcess(null))
             using (ImageClient images = new ImageClient(ImageClient.Windows(1, 0, 0, 32, 0, 0)))
             using (TcpClient client = new TcpClient())
             {
@@ -143,6 +143,9 @@ namespace DesktopDemoTests
                 Assert.Equal(Screen.PrimaryScreen.Bounds.Size, images.ReadImage().Size);
                 Send(stream, 8, 0, 0, 0);
                 Assert.Equal(Screen.PrimaryScreen.Bounds.Size, images.ReadImage().Size);
+                // The resumed server goes on: it sees the client go.
+                images.Dispose();
+                server.AwaitClientGone();
             }
         }
     }

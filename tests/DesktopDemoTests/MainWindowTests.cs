@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using DesktopDemo.Server.Settings;
 using DesktopDemo.Server.utility;
 using DesktopDemo.Settings;
+using Microsoft.Win32;
 using Xunit;
 
 namespace DesktopDemoTests
@@ -42,6 +43,18 @@ namespace DesktopDemoTests
                 Assert.NotEqual("", VisibleWindow("Balloon"));
                 ClickMenu(window, 280);
                 ServerProcess.WaitFor(() => server.Process.HasExited, 20000);
+            }
+        }
+
+        [Fact]
+        public void StopWritesNoAccelerationLevelWhereNoVideoDriverIsNamed()
+        {
+            using (RegistryKey video = Registry.LocalMachine.CreateSubKey(@"HARDWARE\DEVICEMAP\VIDEO"))
+            {
+                video.DeleteValue("Acceleration.Level", false);
+                using (InProcessServer server = new InProcessServer())
+                    server.Form.stopVOIPServerToolStripMenuItem_Click(null, null);
+                Assert.Null(video.GetValue("Acceleration.Level"));
             }
         }
 

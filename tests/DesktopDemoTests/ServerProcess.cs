@@ -52,6 +52,39 @@ namespace DesktopDemoTests
         }
 
         /// <summary>
+        /// Runs the test with the server's environment set to a second Xvfb display of its own.
+        /// </summary>
+        public static void OnSecondDisplay(string display, string screens, Action<Dictionary<string, string>> test)
+        {
+            using (Process xvfb = Process.Start("Xvfb", display + " " + screens))
+            {
+                try
+                {
+                    WaitFor(() => Run("xdpyinfo", "-display " + display) != "", 10000);
+                    test(new Dictionary<string, string> { { "DISPLAY", display } });
+                }
+                finally
+                {
+                    xvfb.Kill();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Changes the screen until the server has counted its client gone: without blind update
+        /// it sees that when a send fails.
+        /// </summary>
+        public void AwaitClientGone()
+        {
+            int changes = 0;
+            WaitFor(() =>
+            {
+                Background(changes++ % 2 == 0 ? "#102030" : "#203010");
+                return ReadFile("ClientConnected.voip") == "0";
+            }, 15000);
+        }
+
+        /// <summary>
         /// Whether a socket listens on the port, read from /proc/net/tcp without connecting.
         /// </summary>
         public static bool Listening(int port)

@@ -130,16 +130,17 @@ namespace DesktopDemoTests
                 PostUpdate(0, 0, 600, 50);
                 PostUpdate(700, 0, 1000, 50);
                 PostUpdate(550, 0, 720, 400);
-                List<Rectangle> pieces = new List<Rectangle>();
-                for (int i = 0; i < 2; i++)
-                {
-                    Point position;
-                    byte encoding;
-                    Bitmap image = client.ReadImage(out position, out encoding);
-                    pieces.Add(new Rectangle(position, image.Size));
-                }
+                List<Rectangle> pieces = ReadPieces(client, 2);
                 Assert.Contains(new Rectangle(0, 0, 1000, 50), pieces);
                 Assert.Contains(new Rectangle(0, 51, 720, 349), pieces);
+                // The third widens the second over the first, at the same left edge: the wider
+                // upper one comes whole, and the lower one below it.
+                PostUpdate(0, 100, 400, 500);
+                PostUpdate(500, 0, 800, 200);
+                PostUpdate(0, 0, 510, 80);
+                pieces = ReadPieces(client, 2);
+                Assert.Contains(new Rectangle(0, 0, 800, 200), pieces);
+                Assert.Contains(new Rectangle(0, 201, 400, 299), pieces);
 
                 SaveRefreshRate(server, 0);
                 int slow = CountUpdates(client, 1500);
@@ -147,6 +148,19 @@ namespace DesktopDemoTests
                 int fast = CountUpdates(client, 1500);
                 Assert.True(fast > 2 * slow, "images at 250 ms: " + slow + ", at 50 ms: " + fast);
             }
+        }
+
+        static List<Rectangle> ReadPieces(ImageClient client, int count)
+        {
+            List<Rectangle> pieces = new List<Rectangle>();
+            for (int i = 0; i < count; i++)
+            {
+                Point position;
+                byte encoding;
+                Bitmap image = client.ReadImage(out position, out encoding);
+                pieces.Add(new Rectangle(position, image.Size));
+            }
+            return pieces;
         }
 
         static void SaveRefreshRate(InProcessServer server, int index)
@@ -180,34 +194,50 @@ namespace DesktopDemoTests
         [Fact]
         public void LinuxAndMultiMonitorClientsGetTheirScreen()
         {
-            using (Process display = Process.Start("Xvfb", ":98 +xinerama -screen 0 800x600x24 -screen 1 640x480x24"))
+            ServerProcess.OnSecondDisplay(":98", "+xinerama -screen 0 800x600x24 -screen 1 640x480x24", environment =>
             {
-                try
+                using (ServerProcess server = new ServerProcess("True False False 1 False 0", "", environment))
                 {
-                    ServerProcess.WaitFor(() => ServerProcess.Run("xdpyinfo", "-display :98") != "", 10000);
-                    Dictionary<string, string> environment = new Dictionary<string, string> { { "DISPLAY", ":98" } };
-                    using (ServerProcess server = new ServerProcess("True False False 1 False 0", "", environment))
+                    using (ImageClient client = new ImageClient(ImageClient.Windows(1, 0, 0, 32, 1, 0), 2))
                     {
-                        using (ImageClient client = new ImageClient(ImageClient.Windows(1, 0, 0, 32, 1, 0), 2))
-                        {
-                            Assert.Equal(2, client.Monitors);
-                            Assert.Equal(new Size(640, 480), new Size(client.Width, client.Height));
-                            Assert.Equal(new Size(640, 480), client.ReadImage().Size);
-                        }
-                        ServerProcess.WaitFor(() => server.ReadFile("ClientConnected.voip") == "0", 15000);
-                        using (ImageClient client = new ImageClient(ImageClient.Linux(400, 300)))
-                        {
-                            Assert.Equal(2, client.Monitors);
-                            Assert.Equal(new Size(800, 600), new Size(client.Width, client.Height));
-                            Assert.Equal(new Size(400, 300), client.ReadImage().Size);
-                        }
+                        Assert.Equal(2, client.Monitors);
+                        Assert.Equal(new Size(640, 480), new Size(client.Width, client.Height));
+                        Assert.Equal(new Size(640, 480), client.ReadImage().Size);
+                    }
+                    ServerProcess.WaitFor(() => server.ReadFile("ClientConnected.voip") == "0", 15000);
+                    using (ImageClient client = new ImageClient(ImageClient.Linux(400, 300)))
+                    {
+                        Assert.Equal(2, client.Monitors);
+                        Assert.Equal(new Size(800, 600), new Size(client.Width, client.Height));
+                        Assert.Equal(new Size(400, 300), client.ReadImage().Size);
                     }
                 }
-                finally
+            });
+        }
+
+        [Fact]
+        public void OnADisplayTallerThan768TheLowerPartIsSentToo()
+        {
+            ServerProcess.OnSecondDisplay(":97", "-screen 0 800x1000x24", environment =>
+            {
+                using (ServerProcess server = new ServerProcess(null, "", environment))
+                using (ImageClient client = new ImageClient(ImageClient.Windows(1, 0, 0, 32, 0, 0)))
                 {
-                    display.Kill();
+                    client.ReadImage();
+                    ServerProcess.WaitFor(() => server.ReadFile("ClientConnected.voip") == "1", 10000);
+                    Process.Start("xmessage", "-display :97 -geometry +40+900 -timeout 5 update");
+                    Point position;
+                    byte encoding;
+                    do
+                        client.ReadImage(out position, out encoding);
+                    while (position.Y <= 768);
                 }
-            }
+            });
+        }
+
+        static int Sockets(Process process)
+        {
+            return ServerProcess.Run("find", "/proc/" + process.Id + "/fd -lname socket:*").Split('\n').Length;
         }
 
         [Fact]
@@ -216,6 +246,7 @@ namespace DesktopDemoTests
             Rectangle screen = Screen.PrimaryScreen.Bounds;
             using (ServerProcess server = new ServerProcess(null))
             {
+                int sockets = 0;
                 for (int i = 0; i < 2; i++)
                 {
                     using (ImageClient client = new ImageClient(ImageClient.Windows(1, 0, 0, 32, 0, 0)))
@@ -225,13 +256,13 @@ namespace DesktopDemoTests
                         Assert.Equal(screen.Size, client.ReadImage().Size);
                         ServerProcess.WaitFor(() => server.ReadFile("ClientConnected.voip") == "1", 10000);
                     }
-                    // Without blind update the server sees that the client has gone when a send fails.
-                    int changes = 0;
-                    ServerProcess.WaitFor(() =>
-                    {
-                        ServerProcess.Background(changes++ % 2 == 0 ? "#102030" : "#203010");
-                        return server.ReadFile("ClientConnected.voip") == "0";
-                    }, 15000);
+                    server.AwaitClientGone();
+                    // The server closes the connection it has ended.
+                    ServerProcess.WaitFor(() => ServerProcess.Listening(5555), 10000);
+                    if (i == 0)
+                        sockets = Sockets(server.Process);
+                    else
+                        Assert.Equal(sockets, Sockets(server.Process));
                 }
             }
         }

@@ -255,13 +255,15 @@ namespace BalloonPopup
 				// an arrow at (500, 400) puts the 240x131 form at (281, 273).
 				this.Location = new Point(ArrowX - 219, ArrowY - 127);
 			}
-			// Zero or a negative value starts no timer here, so the balloon stays until its close
+			// Zero or a negative value stops the timer, so the balloon stays until its close
 			// button is clicked.
 			if(TimeToDisplay_milliseconds > 0)
 			{
 				timer1.Interval = TimeToDisplay_milliseconds;
 				timer1.Start();
 			}
+			else
+				timer1.Stop();
 			this.Show();
 		}
 		#endregion

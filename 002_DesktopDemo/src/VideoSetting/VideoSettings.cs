@@ -54,6 +54,8 @@ namespace VideoSetting
                 // as a subkey of HKEY_LOCAL_MACHINE.
                 key = Registry.LocalMachine.CreateSubKey(RegPath);
                 value = (String)key.GetValue(@"\Device\Video0");
+                key.Close();
+                key = null;
                 value = value.Substring(value.IndexOf("System"));
                 string subKey = value;
                 key = Registry.LocalMachine.CreateSubKey(subKey);
@@ -73,13 +75,16 @@ namespace VideoSetting
             }
             finally
             {
-                // Runs even after an exception, so key may still be null or may be the VIDEO key
-                // rather than the driver key.
-                key.SetValue("Acceleration.Level", AccelerationLevel + "", RegistryValueKind.DWord);
-                fail = false;
+                // key is null unless the driver key was opened, so a failed lookup writes nothing.
+                if (key != null)
+                {
+                    key.SetValue("Acceleration.Level", AccelerationLevel + "", RegistryValueKind.DWord);
+                    key.Close();
+                    fail = false;
+                }
             }
-            // Returns false whenever the finally block completes.
-            return fail;
+            // Returns true when the level was written into the driver key.
+            return !fail;
         }
     }
 }

@@ -272,6 +272,7 @@ namespace DesktopDemo.Server
                     width = (int)(width * scaleFactorWidth);
                     height = (int)(height * scaleFactorHeight);
                     SendImage(scaledBmp, x, y, width, height);
+                    scaledBmp.Dispose();
                 }
                 else
                 {
@@ -641,7 +642,7 @@ namespace DesktopDemo.Server
                     Desktop objDSW = null;
                     TerminalSession.ClientConnect(true);
                     log.WriteLog("Client Status ", "client is connected ");
-                    while (socketForClient.Connected)
+                    while (socketForClient != null && socketForClient.Connected)
                     {
                         Thread.Sleep(3000);
 
@@ -705,6 +706,13 @@ namespace DesktopDemo.Server
 
                     log.WriteLog("Exception:(" + e.Message + "):", e.ToString());
                 }
+                finally
+                {
+                    if (networkStream != null)
+                        networkStream.Close();
+                    if (socketForClient != null)
+                        socketForClient.Close();
+                }
             }
 
         }
@@ -765,7 +773,7 @@ namespace DesktopDemo.Server
             if (caller != null)
             {
 
-                if (caller.ThreadState == System.Threading.ThreadState.Suspended)
+                if ((caller.ThreadState & (System.Threading.ThreadState.Suspended | System.Threading.ThreadState.SuspendRequested)) != 0)
                 {
                     caller.Resume();
                     log.WriteLog("message", "Server resumed ");

@@ -30,8 +30,11 @@ namespace DesktopDemo.Server
 
         public static Log getInstance()
         {
-            if (instace == null)
-                instace = new Log();
+            lock (typeof(Log))
+            {
+                if (instace == null)
+                    instace = new Log();
+            }
             return instace;
         }
 

@@ -343,10 +343,11 @@ namespace DesktopDemo.Settings
 
 		private void btRestoreDefaults_Click(object sender, System.EventArgs e)
 		{
+			TextReader reader = null;
 			try
 			{
                 
-                TextReader reader = new StreamReader(".defaults");
+                reader = new StreamReader(".defaults");
 				if(reader.ReadLine().Equals("True"))
 					this.multiMonitorOpt.Checked=true;
 				else
@@ -369,6 +370,11 @@ namespace DesktopDemo.Settings
 			}
 			catch (Exception)
 			{
+			}
+			finally
+			{
+				if (reader != null)
+					reader.Close();
 			}
 		
 		}

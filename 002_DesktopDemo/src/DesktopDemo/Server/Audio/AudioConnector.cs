@@ -69,12 +69,14 @@ namespace DesktopDemo.Server.Audio
 
         private void StartAudioServer()
         {
-            this.listener.Start();
+            // stopServer clears this.listener, so the thread keeps the one it serves.
+            TcpListener listener = this.listener;
+            listener.Start();
             try
             {
                 while (true)
                 {
-                    TcpClient tcpclient = this.listener.AcceptTcpClient();
+                    TcpClient tcpclient = listener.AcceptTcpClient();
                     this.streamer.AddConnection(tcpclient.GetStream());
                 }
             }
@@ -106,6 +108,7 @@ namespace DesktopDemo.Server.Audio
                 {
                     if (this.listener != null)
                         this.listener.Stop();
+                    this.listener = null;
 
                 }
                 catch

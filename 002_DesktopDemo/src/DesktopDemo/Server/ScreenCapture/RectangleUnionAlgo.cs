@@ -179,12 +179,13 @@ namespace DesktopDemo.Server.ScreenCapture
 
             if (a.Right > b.Right)
             {
+                // a is wider, so a is added whole and b keeps only its rows below a.
                 b.Height = (b.Bottom - a.Bottom - 1);
                 b.Y = a.Bottom + 1;
                 if (!b.IsEmpty)
                     rectangles.Add(b);
-                if (!iRec.IsEmpty)
-                    rectangles.Add(iRec);
+                if (!a.IsEmpty)
+                    rectangles.Add(a);
             }
             else
             {

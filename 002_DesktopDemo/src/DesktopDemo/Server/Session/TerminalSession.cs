@@ -103,19 +103,21 @@ namespace DesktopDemo.Server.Session
       static int NoOfclient = 0;
       /// <summary>
       /// Formats the local time as day/month/year hour:minute AM/PM, with no zero padding. For
-      /// example, 14:05 on 3 July gives "3/7/&lt;year&gt; 2:5 PM". Hour 12 stays 12 and is marked
-      /// AM, and hour 0 prints as 0 AM.
+      /// example, 14:05 on 3 July gives "3/7/&lt;year&gt; 2:5 PM". Hour 12 is 12 PM, and hour 0
+      /// is 12 AM.
       /// </summary>
       private static string getCurrentTime()
       {
          DateTime currentTime = DateTime.Now;
          string meridian = "AM";
          int hour = currentTime.Hour;
-         if (hour > 12)
+         if (hour >= 12)
          {
             meridian = "PM";
             hour -= 12;
          }
+         if (hour == 0)
+            hour = 12;
 
          string time = currentTime.Day + "/" +
             currentTime.Month + "/" + currentTime.Year + " " +
@@ -160,8 +162,8 @@ namespace DesktopDemo.Server.Session
 
 
                   url = "http://" + primaryServerIP + ":" + format;
-                  WebClient client = new WebClient();
-                  serverResponse = client.DownloadString(url);
+                  using (WebClient client = new WebClient())
+                     serverResponse = client.DownloadString(url);
                   Console.Write(serverResponse);
                   i++;
                }

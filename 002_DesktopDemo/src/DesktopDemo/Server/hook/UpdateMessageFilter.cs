@@ -148,12 +148,11 @@ namespace DesktopDemo.Server.hook
 
 
 
-            // Rejects a left edge outside 0..2048 or a top edge outside 0..768. These bounds are
-            // fixed here and do not follow setResolution or the screen configuration.
-            if (left < 0 || left > 2048) {
+            // Rejects a left or top edge outside the virtual screen that holds every monitor.
+            if (left < 0 || left > screenConfiguration.FullScreenRectangle.Right) {
                return false;
             }
-            if (top < 0 || top > 768) {
+            if (top < 0 || top > screenConfiguration.FullScreenRectangle.Bottom) {
                return false;
             }
             // Clamps the far edges to the screen so the width and height below stay on screen.
@@ -201,10 +200,10 @@ namespace DesktopDemo.Server.hook
             right = this.LoWord(num1);
             bottom = this.HiWord(num1);
 
-            if (left < 0 || left > 2048) {
+            if (left < 0 || left > screenConfiguration.FullScreenRectangle.Right) {
                return false;
             }
-            if (top < 0 || top > 768) {
+            if (top < 0 || top > screenConfiguration.FullScreenRectangle.Bottom) {
                return false;
             }
 
@@ -247,7 +246,7 @@ namespace DesktopDemo.Server.hook
 
       short LoWord(int number)
       {
-         // The cast makes values from 0x8000 upward negative. The 0..2048 checks in
+         // The cast makes values from 0x8000 upward negative. The left edge checks in
          // PreFilterMessage then drop them.
          return (short) (number & 0xffff);
       }
