@@ -146,7 +146,9 @@ namespace DesktopDemoTests
                     Assert.Equal(8192, Piece(client).Length);
                 }
 
-                // After Stop VOIP Server, a Save with it on starts the sound server again.
+                // After Stop VOIP Server, a Save with it on starts the sound server again, also when
+                // a Save had paused it.
+                Save(form, false, 0);
                 form.stopVOIPServerToolStripMenuItem_Click(null, null);
                 Save(form, true, 0);
                 using (TcpClient client = Connect())

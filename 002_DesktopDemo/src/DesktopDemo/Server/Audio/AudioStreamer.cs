@@ -112,7 +112,7 @@ namespace DesktopDemo.Server.Audio
             }
         }
 
-        /// <summary>Closes every client and stops recording and playback.</summary>
+        /// <summary>Closes every client, stops recording and playback, and clears a pause.</summary>
         public void Disconnect()
         {
             Stream[] all;
@@ -127,6 +127,7 @@ namespace DesktopDemo.Server.Audio
                 CloseStream(stream);
             lock (this.deviceLock)
             {
+                this.paused = false;
                 StopRecording();
                 StopPlaying();
             }
