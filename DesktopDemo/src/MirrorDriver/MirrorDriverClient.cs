@@ -44,13 +44,13 @@ namespace MirrorDriver
         static extern int Unload();
 
         [DllImport("VOIPmirror.dll", EntryPoint = "GetScreenPointer")]
-        static extern unsafe byte* GetScreenPointer();
+        static extern unsafe byte* GetScreenPointerDll();
 
         [DllImport("VOIPmirror.dll", EntryPoint = "SetScreenParameters")]
         static extern void SetScreenParameterDll(int X, int Y, 
         int width, int height, int bpp);
 
-        private string strDriveName;
+        private string strDriverName;
         private string strMiniPortName;
 
         private uint ThreadId;
@@ -63,7 +63,7 @@ namespace MirrorDriver
         /// With the 10 second wait after each failed connect, 8640 tries is 86,400 s, about 24
         /// hours.
         /// </summary>
-        int RetryThreshHold = 8640;
+        int RetryThreshold = 8640;
 
         public int ScreenX = 0;
         public int ScreenY = 0;
@@ -79,7 +79,7 @@ namespace MirrorDriver
         public MirrorDriverClient(string DriverName,string MiniPortName, uint threadId, uint update, uint driverunloadevent, uint sendupdatesnow, int screenX, int screenY, int width, int height, int bitperpixel)
         {
 
-                strDriveName = DriverName;
+                strDriverName = DriverName;
                 strMiniPortName = MiniPortName;
                 ThreadId = threadId;
                 UpdateEvent = update;
@@ -159,7 +159,7 @@ namespace MirrorDriver
                         RetryCount++;
                      
                      }
-                     while ((ConnectStatus == 0 && RetryCount < RetryThreshHold));
+                     while ((ConnectStatus == 0 && RetryCount < RetryThreshold));
 
                      // Reached both after a connect succeeds and after all tries fail; no
                      // exception marks a failed connect.
@@ -190,9 +190,9 @@ namespace MirrorDriver
       /// <summary>
       /// Returns the DLL's raw pixel pointer, so callers need an unsafe context.
       /// </summary>
-      public unsafe byte* GetScreeenPointer()
+      public unsafe byte* GetScreenPointer()
         {
-            return GetScreenPointer();
+            return GetScreenPointerDll();
         }
 
       public void UnloadMirrorDriver()
@@ -207,7 +207,7 @@ namespace MirrorDriver
       /// </summary>
       public void ReloadDriver(int x,int y,int width,int height)
       {
-          int retval = OpenDriver(strDriveName, strMiniPortName, ThreadId, UpdateEvent, DriverUnloadEvent, SendUpdatesNow,UpdatesCollectingInterval);
+          int retval = OpenDriver(strDriverName, strMiniPortName, ThreadId, UpdateEvent, DriverUnloadEvent, SendUpdatesNow,UpdatesCollectingInterval);
 
           if (retval == 0)
           {

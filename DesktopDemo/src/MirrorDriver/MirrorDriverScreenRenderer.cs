@@ -26,7 +26,7 @@ namespace MirrorDriver
 
         public unsafe void SetScreenPointer()
         {
-            ScreenPointer = (IntPtr)GetScreeenPointer();
+            ScreenPointer = (IntPtr)GetScreenPointer();
         }
 
         /// <summary>

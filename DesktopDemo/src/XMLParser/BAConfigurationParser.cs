@@ -8,14 +8,14 @@ namespace XMLParser
 	{
 		private static BAConfigurationParser objInstance = null;
 
-        private static DesktopDemo.Server.Settings.VOIPConfiguration voipConfiguraion = DesktopDemo.Server.Settings.VOIPConfiguration.getInstance();
+        private static DesktopDemo.Server.Settings.VOIPConfiguration voipConfiguration = DesktopDemo.Server.Settings.VOIPConfiguration.getInstance();
 
 		private XmlDocument xDoc;
 		private XmlNodeList nodes;
 		string BAHome="";
         private BAConfigurationParser()
 		{
-			if(voipConfiguraion.IsSentralBuild)
+			if(voipConfiguration.IsSentralBuild)
 		    {
                 BAHome = Environment.GetEnvironmentVariable("BladeClient_Home");
 			    if(BAHome == null)

@@ -48,8 +48,8 @@ namespace DesktopDemo.Server
         /// <summary>Updates windows hook.</summary>
         private hook.UpdateMessageFilter messageFilter;
 
-        /// <summary>Application main thread id.</summary>
-        public Thread caller;
+        /// <summary>The server thread, which runs runServerApp.</summary>
+        public Thread serverThread;
         /// <summary>hook sniffer thread </summary>
         public System.Threading.Thread HookSnifferTh;
         /// <summary>sender thread </summary>
@@ -162,7 +162,7 @@ namespace DesktopDemo.Server
         }
 
         public bool IsMirrorDriverFound = false;
-        public bool IsWLDTWIthMirror = false;
+        public bool IsWLDTWithMirror = false;
         public bool IsMirrorDriverLoaded = false;
         private string GetCurrTime()
         {
@@ -414,7 +414,7 @@ namespace DesktopDemo.Server
                     IsMirrorDriverFound = false;
                     if (e.ErrorCode == MirrorDriver.MirrorErrorCode.NOT_LOADED)
                         IsMirrorDriverLoaded = false;
-                    IsWLDTWIthMirror = mirrorDrv.IsWLDTWithMirror;
+                    IsWLDTWithMirror = mirrorDrv.IsWLDTWithMirror;
                 }
                 if (!IsMirrorDriverFound)
                 {
@@ -423,9 +423,9 @@ namespace DesktopDemo.Server
                 }
                 InitializeMouseHook((uint)AppDomain.GetCurrentThreadId(), WM_MOUSEMOVE);
                 messageFilter.mirrorDrv = mirrorDrv;
-                caller = new Thread(new ThreadStart(runServerApp));
-                caller.Name = "image server thread runServerApp";
-                caller.Start();
+                serverThread = new Thread(new ThreadStart(runServerApp));
+                serverThread.Name = "image server thread runServerApp";
+                serverThread.Start();
                 log.WriteLog("message", "Server listener thread started ");
 
 
@@ -683,7 +683,7 @@ namespace DesktopDemo.Server
                             log.WriteLog("Switching Desktop", "Changed to mirror driver");
                             objNetworkSender.SetMirrorScreenRenderer(mirrorDrv);
                             log.WriteLog("Switching Desktop", "Mirror screen renderer object set");
-                            IsWLDTWIthMirror = false;
+                            IsWLDTWithMirror = false;
                             log.WriteLog("Switching Desktop", "Sending timer started");
                             IsMirrorDriverLoaded = true;
                             IsMirrorDriverFound = true;
@@ -770,12 +770,12 @@ namespace DesktopDemo.Server
         /// </summary>
         public void resumeImageServer()
         {
-            if (caller != null)
+            if (serverThread != null)
             {
 
-                if ((caller.ThreadState & (System.Threading.ThreadState.Suspended | System.Threading.ThreadState.SuspendRequested)) != 0)
+                if ((serverThread.ThreadState & (System.Threading.ThreadState.Suspended | System.Threading.ThreadState.SuspendRequested)) != 0)
                 {
-                    caller.Resume();
+                    serverThread.Resume();
                     log.WriteLog("message", "Server resumed ");
                 }
             }
@@ -785,9 +785,9 @@ namespace DesktopDemo.Server
         /// </summary>
         public void suspendImageServer()
         {
-            if (caller != null)
+            if (serverThread != null)
             {
-                caller.Suspend();
+                serverThread.Suspend();
                 log.WriteLog("message", "Server suspended ");
             }
         }
@@ -816,9 +816,9 @@ namespace DesktopDemo.Server
                     // Stops the listener.
                     tcpListener.Stop();
                     log.WriteLog("message", "Listsener stopped ");
-                    if (caller.IsAlive)
+                    if (serverThread.IsAlive)
                     {
-                        caller.Abort();
+                        serverThread.Abort();
                         log.WriteLog("message", "Server Thread terminated ");
                     }
                     GC.Collect();

@@ -9,7 +9,7 @@ namespace DesktopDemo.Server
 	
 	internal class Log
 	{
-        private static Log instace = null;
+        private static Log instance = null;
 
 		private TextWriter tw;
 		private FileStream file;
@@ -32,10 +32,10 @@ namespace DesktopDemo.Server
         {
             lock (typeof(Log))
             {
-                if (instace == null)
-                    instace = new Log();
+                if (instance == null)
+                    instance = new Log();
             }
-            return instace;
+            return instance;
         }
 
 

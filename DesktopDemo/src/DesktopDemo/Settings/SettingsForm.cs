@@ -24,7 +24,7 @@ namespace DesktopDemo.Settings
 		private System.Windows.Forms.Label label4;
 		private System.Windows.Forms.Button btSetDefaults;
 		private System.Windows.Forms.Button btRestoreDefaults;
-		private ServerMainForm form2;
+		private ServerMainForm mainForm;
 
 		/// <summary>
 		/// Clean up any resources being used.
@@ -238,7 +238,7 @@ namespace DesktopDemo.Settings
 				//
 			InitializeComponent();
 			readFromFile();
-			form2 = form;
+			mainForm = form;
 			this.Icon = GUIComponent.getIcon();
 				
 		}
@@ -292,16 +292,16 @@ namespace DesktopDemo.Settings
 			voipConfiguration.SetRefreshRate(objComboRefresh.SelectedIndex);
 			voipConfiguration.soundBufferCase = tbSoundBuffer.Value;
 			voipConfiguration.saveFile();
-			form2.sendClientNotifications(voipConfiguration.eventsOpt);
+			mainForm.sendClientNotifications(voipConfiguration.eventsOpt);
             if (voipConfiguration.soundOpt)
             {
-                form2.startAudioServer(true);
+                mainForm.startAudioServer(true);
             }
             else
             {
-                form2.stopAudioServer();
+                mainForm.stopAudioServer();
             }
-			form2.sendImageServerMMPermission(voipConfiguration.multiMonitor);
+			mainForm.sendImageServerMMPermission(voipConfiguration.multiMonitor);
 			this.Dispose ();
 		}
 

@@ -12,6 +12,6 @@ namespace DesktopDemo.Server.ScreenCapture
         /// 0 (SM_CXSCREEN) gives the screen's width, 1 (SM_CYSCREEN) its height.
         /// </summary>
         [DllImport("user32.dll", EntryPoint = "GetSystemMetrics")]
-        public static extern int GetSystemMetrics(int abc);
+        public static extern int GetSystemMetrics(int nIndex);
     }
 }

@@ -107,7 +107,7 @@ namespace DesktopDemo.Server.ScreenCapture
         /// <summary>
         /// a starts right of b, and b reaches at least to a's bottom.
         /// </summary>
-        private void ExclusiveVerticalARight3(ArrayList rectangles, int index, Rectangle a, Rectangle b, Rectangle iRec)
+        private void ExclusiveVerticalARightBLower(ArrayList rectangles, int index, Rectangle a, Rectangle b, Rectangle iRec)
         {
             // a lies within b's columns, so only the part of a above b is kept, and b is added
             // whole.
@@ -138,7 +138,7 @@ namespace DesktopDemo.Server.ScreenCapture
         /// <summary>
         /// a starts left of b, and b reaches at least to a's bottom.
         /// </summary>
-        private void ExclusiveVerticalALeft3(ArrayList rectangles, int index, Rectangle a, Rectangle b, Rectangle iRec)
+        private void ExclusiveVerticalALeftBLower(ArrayList rectangles, int index, Rectangle a, Rectangle b, Rectangle iRec)
         {
 
             if (a.Right >= b.Right)
@@ -257,7 +257,7 @@ namespace DesktopDemo.Server.ScreenCapture
                     if (b.Bottom < a.Bottom)
                         ExclusiveVerticalALeft(rectangles, index, a, b, iRec);
                     else
-                        ExclusiveVerticalALeft3(rectangles, index, a, b, iRec);
+                        ExclusiveVerticalALeftBLower(rectangles, index, a, b, iRec);
                 }
                 else
                 {
@@ -265,7 +265,7 @@ namespace DesktopDemo.Server.ScreenCapture
                     if (b.Bottom < a.Bottom)
                         ExclusiveVerticalARight(rectangles, index, a, b, iRec);
                     else
-                        ExclusiveVerticalARight3(rectangles, index, a, b, iRec);
+                        ExclusiveVerticalARightBLower(rectangles, index, a, b, iRec);
                 }
                 return;
             }

@@ -141,10 +141,10 @@ namespace DesktopDemo.Server.Session
          string ClientAddress = TerminalSession.clientname;
          string username = getLoginUser();
          string time = getCurrentTime();
-         string serverip = baConfiguration.GetValue("server.port");
+         string serverPort = baConfiguration.GetValue("server.port");
          // The query values are joined without URL encoding, so a user or client name containing
          // '&', '=' or spaces changes the query.
-         string format = serverip + "/CMSServer/RDPInfo?BladeName="+bladename+"&MacAddress="+MACaddress+
+         string format = serverPort + "/CMSServer/RDPInfo?BladeName="+bladename+"&MacAddress="+MACaddress+
                                   "&SessionName="+SessionName+"&SessionId="+SessionID+"&ClietAddress="+ClientAddress+
                                  "&UserName="+username+"&Status="+TerminalSession.status+"&Time="+time;
            

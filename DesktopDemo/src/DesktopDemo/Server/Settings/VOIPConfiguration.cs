@@ -341,7 +341,7 @@ namespace DesktopDemo.Server.Settings
         {
             int retvalue = 100;
             int Faster = 50;
-            int Meduim = 150;
+            int Medium = 150;
             int Slow = 250;
 
             switch (Refreshrate)
@@ -352,7 +352,7 @@ namespace DesktopDemo.Server.Settings
                     break;
 
                 case 1:
-                    retvalue = Meduim;
+                    retvalue = Medium;
                     break;
 
                 case 2:

@@ -119,16 +119,13 @@ namespace DesktopDemo.Server.hook
       /// </summary>
       public bool PreFilterMessage(ref Message m)
       {
-         int num1 = 0;
-         int num2 = 0;
-
-         num2 = m.WParam.ToInt32();
-         num1 = m.LParam.ToInt32();
+         int wParam = m.WParam.ToInt32();
+         int lParam = m.LParam.ToInt32();
          
-         short left = this.LoWord(num2);
-         short top = this.HiWord(num2);
-         short right = this.LoWord(num1);
-         short bottom = this.HiWord(num1);
+         short left = this.LoWord(wParam);
+         short top = this.HiWord(wParam);
+         short right = this.LoWord(lParam);
+         short bottom = this.HiWord(lParam);
 
          Rectangle rectangle = Rectangle.Empty;
          
@@ -141,10 +138,10 @@ namespace DesktopDemo.Server.hook
 
          }
          else if (m.Msg == (long) ImageServer.RDT_PRIOR_UPDATE_MSG) {
-            left = this.LoWord(num2);
-            top = this.HiWord(num2);
-            right = this.LoWord(num1);
-            bottom = this.HiWord(num1);
+            left = this.LoWord(wParam);
+            top = this.HiWord(wParam);
+            right = this.LoWord(lParam);
+            bottom = this.HiWord(lParam);
 
 
 
@@ -195,10 +192,10 @@ namespace DesktopDemo.Server.hook
          }
          else if (m.Msg == (long) ImageServer.RDT_UPDATE_MSG)
          {
-            left = this.LoWord(num2);
-            top = this.HiWord(num2);
-            right = this.LoWord(num1);
-            bottom = this.HiWord(num1);
+            left = this.LoWord(wParam);
+            top = this.HiWord(wParam);
+            right = this.LoWord(lParam);
+            bottom = this.HiWord(lParam);
 
             if (left < 0 || left > screenConfiguration.FullScreenRectangle.Right) {
                return false;
@@ -226,13 +223,13 @@ namespace DesktopDemo.Server.hook
          }
          else if (m.Msg == (long) ImageServer.RDT_test_MSG)
          {
-            num2 = m.WParam.ToInt32();
-				num1 = m.LParam.ToInt32();
+            wParam = m.WParam.ToInt32();
+				lParam = m.LParam.ToInt32();
 
-				left	= this.LoWord(num2);
-				top	= this.HiWord(num2);
-				right   = this.LoWord(num1);
-				bottom  = this.HiWord(num1);
+				left	= this.LoWord(wParam);
+				top	= this.HiWord(wParam);
+				right   = this.LoWord(lParam);
+				bottom  = this.HiWord(lParam);
 
          }
          return false;
