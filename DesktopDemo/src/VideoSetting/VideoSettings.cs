@@ -26,7 +26,7 @@ namespace VideoSetting
             {
                 // The native refresh runs while the requested level is in the registry; the level
                 // read before the change is written back afterwards.
-                int accr = refreshHardwareAcceleration();
+                refreshHardwareAcceleration();
                 changeRegistry(systemValue);
             }
         }
@@ -57,8 +57,7 @@ namespace VideoSetting
                 key.Close();
                 key = null;
                 value = value.Substring(value.IndexOf("System"));
-                string subKey = value;
-                key = Registry.LocalMachine.CreateSubKey(subKey);
+                key = Registry.LocalMachine.CreateSubKey(value);
                 // Records the current level before it is overwritten; a missing value or a failed
                 // lookup leaves systemValue at 0.
                 systemValue = int.Parse(key.GetValue("Acceleration.Level") + "");

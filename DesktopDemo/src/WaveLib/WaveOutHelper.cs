@@ -12,7 +12,7 @@ namespace WaveLib
 		/// </summary>
 		public static void Try(int err)
 		{
-            if (err != 0) throw new Exception(err.ToString());
+            if (err != WaveNative.MMSYSERR_NOERROR) throw new Exception(err.ToString());
     
 		}
 	}

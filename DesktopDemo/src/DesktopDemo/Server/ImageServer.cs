@@ -211,7 +211,6 @@ namespace DesktopDemo.Server
         }
         private void LinuxMultiScrFullUpdate()
         {
-            int sx = 0;
             for (int i = 0; i < screenConfiguration.NoOfMonitors; i++)
             {
                 if (i == requestedScreen)
@@ -385,7 +384,6 @@ namespace DesktopDemo.Server
             screenX = (short)PlatformInvokeUSER32.GetSystemMetrics(0);
             screenY = (short)PlatformInvokeUSER32.GetSystemMetrics(1);
 
-            byte ctrl = 1;
             //create worker thread to process acceptsocket
             if (tcpListener != null)
             {

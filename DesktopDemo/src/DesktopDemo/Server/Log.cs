@@ -49,8 +49,7 @@ namespace DesktopDemo.Server
 			Monitor.Enter(this);
 			try
 			{
-				string strTemp = "";
-				strTemp = strTemp + GetCurrTime() + msgtype + " :" + strmsg;
+				string strTemp = GetCurrTime() + msgtype + " :" + strmsg;
                 this.file = new FileStream("voipLogs.log", FileMode.Append, FileAccess.Write);
 				this.tw = new StreamWriter(file);
 				this.tw.WriteLine(strTemp);

@@ -327,7 +327,6 @@ namespace DesktopDemo.Settings
 			bool eventsSetting = eventsOpt.Checked;
 			bool soundSetting = soundOpt.Checked;
 			bool mirrorDrvOpt = objCheckBoxMirror.Checked;
-            VOIPConfiguration obj = VOIPConfiguration.getInstance();
 			int speedIndex = objComboRefresh.SelectedIndex;
 			int sndBufferCase = tbSoundBuffer.Value;
 			System.Collections.ArrayList objParams   = new System.Collections.ArrayList();
@@ -337,7 +336,7 @@ namespace DesktopDemo.Settings
 			objParams .Add(speedIndex);
 			objParams .Add(mirrorDrvOpt);
 			objParams .Add(sndBufferCase);
-			obj.setDefaults(objParams);
+			voipConfiguration.setDefaults(objParams);
 
 		}
 

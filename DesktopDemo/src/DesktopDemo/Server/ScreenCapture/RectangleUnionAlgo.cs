@@ -29,7 +29,7 @@ namespace DesktopDemo.Server.ScreenCapture
                 else
                     iRec.Width = a.Right - iRec.Left;
             }
-            a.Height = (int)(a.Height - iRec.Height - 1);
+            a.Height = a.Height - iRec.Height - 1;
 
             // IsEmpty is true only when X, Y, Width and Height are all zero.
             if (!a.IsEmpty)

@@ -130,14 +130,14 @@ namespace DesktopDemo.Server.hook
          Rectangle rectangle = Rectangle.Empty;
          
 
-         if (m.Msg == (long) ImageServer.WM_MOUSEMOVE && connected == true)
+         if (m.Msg == ImageServer.WM_MOUSEMOVE && connected == true)
          { // if its our mouse move custom windows message
 
             // For mouse moves, the position travels in LParam, as right = x and bottom = y.
             objEventServer.SendMouseMoveEvent(right, bottom);
 
          }
-         else if (m.Msg == (long) ImageServer.RDT_PRIOR_UPDATE_MSG) {
+         else if (m.Msg == ImageServer.RDT_PRIOR_UPDATE_MSG) {
             left = this.LoWord(wParam);
             top = this.HiWord(wParam);
             right = this.LoWord(lParam);
@@ -167,13 +167,9 @@ namespace DesktopDemo.Server.hook
                   addRect(top, left, bottom, right);
                }
             }
-         } else if (m.Msg == (long) ImageServer.MIR_DRIVER_UNLOAD)
+         } else if (m.Msg == ImageServer.MIR_DRIVER_UNLOAD)
          {
             // in case when the Mirror driver is unloaded for no reason
-            int width = PlatformInvokeUSER32.GetSystemMetrics(0);
-            // width and height are not used afterwards.
-            int height = PlatformInvokeUSER32.GetSystemMetrics(1);
-
             // Unload the mirror driver again
             this.mirrorDrv.UnloadMirrorDriver();
 
@@ -183,14 +179,14 @@ namespace DesktopDemo.Server.hook
             {
                objEventServer.RDPConnected();
             }
-         } else if (m.Msg == (long)ImageServer.SEND_UPDATES_NOW)
+         } else if (m.Msg == ImageServer.SEND_UPDATES_NOW)
          {
             if (this.connected == true)
             {
                ImageNetworkSender.m_DataAvailableEvent.Set();
             }
          }
-         else if (m.Msg == (long) ImageServer.RDT_UPDATE_MSG)
+         else if (m.Msg == ImageServer.RDT_UPDATE_MSG)
          {
             left = this.LoWord(wParam);
             top = this.HiWord(wParam);
@@ -218,10 +214,10 @@ namespace DesktopDemo.Server.hook
                }
             }
          }
-         else if (m.Msg == (long) ImageServer.RDT_FULL_UPDATE_MSG)
+         else if (m.Msg == ImageServer.RDT_FULL_UPDATE_MSG)
          {
          }
-         else if (m.Msg == (long) ImageServer.RDT_test_MSG)
+         else if (m.Msg == ImageServer.RDT_test_MSG)
          {
             wParam = m.WParam.ToInt32();
 				lParam = m.LParam.ToInt32();
