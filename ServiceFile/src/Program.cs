@@ -13,7 +13,7 @@ namespace ServiceFile
 
             try
             {
-                // 1 - Creating the file
+                // Creating the file
                 string LStrConfigFileName = "XYNTService.ini";
                 
                 // Relative name, so the file is created or overwritten in the current folder.

@@ -319,7 +319,7 @@ namespace DesktopDemo.Server
         }
         #endregion
 
-        #region swithing relates
+        #region switching
 
         public void readFromFile()
         {
@@ -440,11 +440,9 @@ namespace DesktopDemo.Server
             return retVal;
         }
 
-        #region new impl
         Socket newsock = null;
         EndPoint Remote = null;
         int imagecounter = 0;
-        #endregion
         #region vars
         VideoSettings videoSetting;
         #endregion
@@ -487,14 +485,12 @@ namespace DesktopDemo.Server
                         IsMirrorDriverFound = true;
                         rdp = false;
                     }
-                    #region fresh runAppServerCode
                     log.WriteLog("Message", "ImageServer.cs Mirror driver found " + IsMirrorDriverFound + " No of Monitor " + screenConfiguration.NoOfMonitors);
                     log.WriteLog("Message", "Screens before Reloading ImageServer.cs " + screenConfiguration.NoOfMonitors);
                     screenConfiguration.Reload();
                     log.WriteLog("Message", "Screens after Reloading ImageServer.cs " + screenConfiguration.NoOfMonitors);
                     CaptureScreen.initGetDesktopWindowCaptureAsBitmap = true;
                     CaptureScreen.initGetMultipleScreenBitmapByReg = true;
-                    #endregion
 
                     networkStream = new NetworkStream(socketForClient);
                     messageFilter.networkStream = networkStream;
