@@ -84,11 +84,11 @@ namespace DesktopDemo.Server
         /// sets the hook 
         /// </summary>
         /// <returns>returns true on success else false </returns>
-        /// <param name="thead_id">thread identifier</param>
+        /// <param name="thread_id">thread identifier</param>
         /// <param name="UpdateMsg">Windows message ID to use when the the hook encounters an update.</param>
         /// <param name="FullUpdate">Windows message ID to use when the the hook encounters an switch.</param>
         [DllImport("GDIHookDll.dll", EntryPoint = "InitializeHook")]
-        private static extern bool InitializeHook(uint thead_id, uint UpdateMsg, uint FullUpdate, uint PriorUpdate);
+        private static extern bool InitializeHook(uint thread_id, uint UpdateMsg, uint FullUpdate, uint PriorUpdate);
 
         /// <summary>
         /// exported function from the hook dll library
@@ -102,7 +102,7 @@ namespace DesktopDemo.Server
         /// set the mouse hook 
         /// </summary>
         [DllImport("MouseHookDll.dll", EntryPoint = "InitializeHook")]
-        private static extern bool InitializeMouseHook(uint thead_id, uint _WM_MOUSEMOVE);
+        private static extern bool InitializeMouseHook(uint thread_id, uint _WM_MOUSEMOVE);
 
         /// <summary>
         /// exported function from the mouse hook dll library.

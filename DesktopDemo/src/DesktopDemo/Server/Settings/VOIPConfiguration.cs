@@ -42,10 +42,10 @@ namespace DesktopDemo.Server.Settings
         /// For 1024x768 the area is 786432, giving 589824 (three quarters) for the rect threshold
         /// and 196608 (one quarter) for capture.
         /// </summary>
-        public void SetScreenResolution(short Xr, short yR)
+        public void SetScreenResolution(short xResolution, short yResolution)
         {
-            XResolution = Xr;
-            YResolution = yR;
+            XResolution = xResolution;
+            YResolution = yResolution;
             // short times short is computed as int, so resolutions up to 32767 each cannot
             // overflow.
             int ScreenArea = XResolution * YResolution;

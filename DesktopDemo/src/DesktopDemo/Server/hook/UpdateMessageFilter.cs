@@ -276,8 +276,8 @@ namespace DesktopDemo.Server.hook
             left -= screenConfiguration.FullScreenRectangle.X;
             top -= screenConfiguration.FullScreenRectangle.Y;
 
-            Rectangle orginalRectangle = new Rectangle(left, top, width, height);
-            Rectangle pendingRectangle = Rectangle.Intersect(screenConfiguration.ScreenRectangle, orginalRectangle);
+            Rectangle originalRectangle = new Rectangle(left, top, width, height);
+            Rectangle pendingRectangle = Rectangle.Intersect(screenConfiguration.ScreenRectangle, originalRectangle);
 
             if (pendingRectangle.IsEmpty || pendingRectangle.Height == 0 || pendingRectangle.Width == 0)
             {
