@@ -365,7 +365,6 @@ namespace DesktopDemo.Settings
 				else
 					this.objCheckBoxMirror.Checked=false;
                 this.tbSoundBuffer.Value = Convert.ToInt32(reader.ReadLine());
-                reader.Close();
 			}
 			catch (Exception)
 			{
